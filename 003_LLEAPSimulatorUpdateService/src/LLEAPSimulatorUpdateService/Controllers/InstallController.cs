@@ -1,0 +1,106 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Web.Http;
+using LLEAPSimulatorUpdateService.ServiceImplementation;
+using LLEAPSimulatorUpdateService.Models;
+using LLEAPSimulatorUpdateService.Exceptions;
+using UpdateService;
+using Swashbuckle.Swagger.Annotations;
+using Newtonsoft.Json;
+using System.IO;
+
+namespace LLEAPSimulatorUpdateService.Controllers
+{
+    public class InstallController : ApiController
+    {
+        private static string _proxyIP;
+        private static int _proxyPort;
+
+        public static string ProxyIP { get { return _proxyIP; } }
+        public static int ProxyPort{ get { return _proxyPort; } }
+
+        private bool _enableServiceModeUpdates;
+
+        [HttpPost]
+        public HttpResponseMessage SetInstallationInternetProxy(string ipOrClient, int port)
+        {
+            try
+            {
+                Log.Info("API:Install/SetInstallationInternetProxy : " + ipOrClient + " : " + port);
+
+                if (ipOrClient == "client")
+                {
+                    try
+                    {
+                        object endpointProp = this.Request.Properties[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name];
+                        ipOrClient = endpointProp.GetType().GetProperty("Address").GetValue(endpointProp, null) as string;
+                        Log.Info("Converted client to ip " + ipOrClient);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "Error getting client ip");
+                    }
+                }
+
+
+                _proxyIP = ipOrClient;
+                _proxyPort = port;
+
+                return this.Request.CreateResponse(HttpStatusCode.OK);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error setting service proxy: ");
+                return this.Request.CreateResponse(HttpStatusCode.Conflict);
+            }
+        }
+
+
+        [HttpDelete]
+        public HttpResponseMessage ClearSchedule()
+        {
+            Log.Info("API:Install/ClearSchedule");
+            File.Delete(FolderManager.GetInstallationSchedulePath());
+            return this.Request.CreateResponse(HttpStatusCode.OK);
+        }
+
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.OK, null)]
+        [SwaggerResponse(HttpStatusCode.Conflict)]
+        public HttpResponseMessage Prepare(int seconds)
+        {
+            try
+            {
+                Log.Info("API:Install/Prepare:" + seconds + "s");
+                InstallationManager.Prepare(seconds);
+                return this.Request.CreateResponse(HttpStatusCode.OK);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error preparing for update");
+
+                return this.Request.CreateResponse(HttpStatusCode.Conflict);
+            }
+        }
+
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.OK, null)]
+        [SwaggerResponse(HttpStatusCode.Forbidden)]
+        public HttpResponseMessage EnableServiceModeUpdates(bool executeWinUpdate = true)
+        {
+            try
+            {
+                Log.Info("API:Install/EnableServiceModeUpdates:" + executeWinUpdate.ToString());
+                _enableServiceModeUpdates = executeWinUpdate;
+                return this.Request.CreateResponse(HttpStatusCode.OK);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error enabling service mode updates for update");
+
+                return this.Request.CreateResponse(HttpStatusCode.Forbidden);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace LLEAPSimulatorUpdateService.Exceptions
+{
+    public class InstallationInProgressException : Exception
+    {
+        public InstallationInProgressException()
+        {
+
+        }
+    }
+}

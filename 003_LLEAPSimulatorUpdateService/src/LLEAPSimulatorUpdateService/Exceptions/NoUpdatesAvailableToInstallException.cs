@@ -1,0 +1,12 @@
+using System;
+
+namespace LLEAPSimulatorUpdateService.Exceptions
+{
+    public class NoUpdatesAvailableToInstallException : Exception
+    {
+        public NoUpdatesAvailableToInstallException()
+            : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace LLEAPSimulatorUpdateService.Exceptions
+{
+    public class NotConnectedToPowerException : Exception
+    {
+            public NotConnectedToPowerException() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace LLEAPSimulatorUpdateService.Exceptions
+{
+    public class SimulationOngoingException : Exception
+    {
+        public SimulationOngoingException()
+            : base()
+        {
+        }
+    }
+}

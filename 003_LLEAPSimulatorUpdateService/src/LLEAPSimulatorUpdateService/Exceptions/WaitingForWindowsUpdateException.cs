@@ -1,0 +1,13 @@
+using System;
+
+namespace LLEAPSimulatorUpdateService.Exceptions
+{
+    public class WaitingForWindowsUpdateException : Exception
+    {
+        public WaitingForWindowsUpdateException()
+            : base()
+        {
+
+        }
+    }
+}

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 
-using Lleap.Common.CoreClasses;
 
 using UnifiedTools;
 

@@ -21,7 +21,15 @@ namespace TrendEditor
         /// Lookups here pass no culture, so the thread's CurrentUICulture applies rather than
         /// translate.Culture.
         /// </summary>
-        static System.Resources.ResourceManager translateResource = TrendEditor.translate.ResourceManager;
+        static System.Resources.ResourceManager translateResource = translate.ResourceManager;
+
+        /// <summary>
+        /// The name of the current UI culture, such as "en-US".
+        /// </summary>
+        public static string Locale
+        {
+            get { return System.Threading.Thread.CurrentThread.CurrentUICulture.Name; }
+        }
 
         public static string resTranslate(string name)
         {

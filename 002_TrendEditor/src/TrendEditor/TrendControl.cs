@@ -62,7 +62,7 @@ namespace TrendEditor
 
 		private double icpScale_cmH2O_to_mmHg = 1.3595102500275302;
 
-		public TrendControl(TrendEditor owner, Lleap.Common.Configs.ParameterINI parameters, string _id, int _length, bool _editorMode, bool _absScale)
+		public TrendControl(TrendEditor owner, ParameterINI parameters, string _id, int _length, bool _editorMode, bool _absScale)
 		{
 			this.owner = owner;
 			editorMode = _editorMode;

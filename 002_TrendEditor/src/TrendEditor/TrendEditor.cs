@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Threading;
 using System.Security.Permissions;
 using System.Drawing;
-using SapsCommonResources;
 using US.GovUnitTests.SapsCommon;
 using System.Windows.Forms;
 

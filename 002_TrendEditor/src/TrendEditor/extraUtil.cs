@@ -28,11 +28,11 @@ namespace TrendEditor
             string str = string.Empty;
             if (error)
             {
-                str = TrendEditor.translate.ErrorNonAscii;
+                str = translate.ErrorNonAscii;
             }
             else
             {
-                str = TrendEditor.translate.WarningNonAscii;
+                str = translate.WarningNonAscii;
             }
             return isAscii(data, owner, notify, error, str);
         }
@@ -61,22 +61,22 @@ namespace TrendEditor
                 // offending characters.
                 if (data.Length < showStringInMessageTreshold)
                 {
-                    message = "'" + data + "' " + TrendEditor.translate.containsNonStandardChar + " " + latestNonAscii + "\n\n" + message;
+                    message = "'" + data + "' " + translate.containsNonStandardChar + " " + latestNonAscii + "\n\n" + message;
                 }
                 else
                 {
-                    message = TrendEditor.translate.nonStandardCharUsed + " " + latestNonAscii + "\n\n" + message;
+                    message = translate.nonStandardCharUsed + " " + latestNonAscii + "\n\n" + message;
                 }
                 if (error)
                 {
-                    System.Windows.Forms.MessageBox.Show(owner, message, TrendEditor.translate.error, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    System.Windows.Forms.MessageBox.Show(owner, message, translate.error, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
                 else
                 {
                     // This dialog reads and writes the same registry value as warningsDisabled and
                     // clearNoWarningsFlag, so the key and value names must stay in sync with those
                     // literals.
-                    new MsgBoxCheck.MessageBox().Show(regKey, regValue1, DialogResult.OK, TrendEditor.translate.dontShowAgain, message, TrendEditor.translate.warning, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    new MsgBoxCheck.MessageBox().Show(regKey, regValue1, DialogResult.OK, translate.dontShowAgain, message, translate.warning, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     // The checkbox may just have been ticked, so the menu item's visibility is
                     // refreshed from the registry after the dialog closes.
                     menuItemToUpdate.Visible = warningsDisabled();

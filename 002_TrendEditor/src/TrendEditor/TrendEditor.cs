@@ -71,7 +71,7 @@ namespace TrendEditor
 			private static int ReadPayloadInt32(Win32.COPYDATASTRUCT cds, int offset) {
 				if(offset < 0 || (long)offset + 4 > (long)cds.cbData)
 					throw new ArgumentOutOfRangeException("offset");
-				return Marshal.ReadInt32((IntPtr)((int)cds.lpData + offset));
+				return Marshal.ReadInt32((IntPtr)((long)cds.lpData + offset));
 			}
 
 			private static string ReadPayloadAnsiString(Win32.COPYDATASTRUCT cds, int offset) {
@@ -82,11 +82,11 @@ namespace TrendEditor
 				while(true) {
 					if((long)offset + length >= size)
 						throw new ArgumentOutOfRangeException("offset");
-					if(Marshal.ReadByte((IntPtr)((int)cds.lpData + offset + length)) == 0)
+					if(Marshal.ReadByte((IntPtr)((long)cds.lpData + offset + length)) == 0)
 						break;
 					length++;
 				}
-				return Marshal.PtrToStringAnsi((IntPtr)((int)cds.lpData + offset), length);
+				return Marshal.PtrToStringAnsi((IntPtr)((long)cds.lpData + offset), length);
 			}
 
 			[PermissionSetAttribute(SecurityAction.Demand, Name="FullTrust")]
@@ -1311,8 +1311,12 @@ namespace TrendEditor
 					TrendEditor f = new TrendEditor(trendsFolder);
 					f.trendSelectDialog.DialogMode = TrendDialogMode.New;
 					f.trendSelectDialog.Reset(true);
-					f.trendSelectDialog.Show();
-					f.Enabled = false;
+					// Under Mono a form disabled before Application.Run stays disabled for input
+					// after it is enabled again, so this waits until the main form is loaded.
+					f.Load += delegate {
+						f.trendSelectDialog.Show();
+						f.Enabled = false;
+					};
 					if(openFileHandle != "") {
 						Win32.SendMessage(Convert.ToInt32(openFileHandle),
 										  windowMessageTrendEditReady,

@@ -641,9 +641,6 @@ namespace TrendEditor
             }
             else
             {
-                // trendDataCriticalSection is an int, so each assignment boxes it into a new
-                // object. Enter and Exit must receive the same reference, which is why it is boxed
-                // once into a local.
                 object criticalSection = trendDataCriticalSection;
                 Monitor.Enter( criticalSection );
                 handleTrendListbox( trendListChanged );
@@ -661,7 +658,7 @@ namespace TrendEditor
             handleTimeScrollbar( true );
         }
 
-        public int trendDataCriticalSection = 0;
+        public readonly object trendDataCriticalSection = new object();
 
         private void onSelectionChanged(object sender, System.EventArgs e)
         {

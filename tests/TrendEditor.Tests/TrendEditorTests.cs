@@ -1,0 +1,217 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+using US.GovUnitTests.SapsCommon;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TrendEditor.Tests
+{
+    public class TrendEditorTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static object Field(object o, string name)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, Any);
+                if (f != null) return f.GetValue(o);
+            }
+            throw new MissingFieldException(name);
+        }
+
+        static object Call(object o, string name, params object[] args)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                foreach (MethodInfo m in t.GetMethods(Any))
+                    if (m.Name == name && m.GetParameters().Length == args.Length)
+                        return m.Invoke(o, args);
+            }
+            throw new MissingMethodException(name);
+        }
+
+        static string TrendsFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        // The editor as Main starts it: the select dialog with the default trends checked, then OK.
+        static TrendEditor StartEditor(string folder)
+        {
+            TrendEditor editor = NewEditor(folder);
+            var dialog = (DialogTrendSelect)Field(editor, "trendSelectDialog");
+            dialog.DialogMode = TrendDialogMode.New;
+            dialog.Reset(true);
+            Call(dialog, "okButton_Click", dialog, EventArgs.Empty);
+            return editor;
+        }
+
+        static TrendEditor NewEditor(string folder)
+        {
+            new CommandLineArgs(new[] { "trendsFolder=" + folder });
+            TrendEditor.editorMode = true;
+            TrendEditor editor = new TrendEditor(folder);
+            editor.Size = new Size(1000, 700);
+            return editor;
+        }
+
+        static void Mouse(TrendControl tc, string handler, double x, double y)
+        {
+            var e = new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(tc.GraphPane.XAxis.Transform(x)),
+                (int)Math.Round(tc.GraphPane.YAxis.Transform(y)), 0);
+            Call(tc, handler, tc, e);
+        }
+
+        [Fact]
+        public void StartListsTrendsAndOkShowsTheirCharts()
+        {
+            TrendEditor editor = StartEditor(TrendsFolder());
+            var dialog = (DialogTrendSelect)Field(editor, "trendSelectDialog");
+            var names = new ArrayList();
+            foreach (Control c in dialog.ParameterGroupBox.Controls) names.Add(c.Text);
+            Assert.Equal(new[] { "Heart rate", "Blood pressure", "SpO2", "Respiration rate", "etCO2" }, names.ToArray());
+
+            Assert.Equal(4, editor.DisplayedTrendList.Count);
+            Assert.Equal("Blood pressure", editor.DisplayedTrendList[1].GraphPane.Title);
+            Assert.Equal(2, editor.DisplayedTrendList[1].NCurves);
+        }
+
+        [Fact]
+        public void ClickAddsPointThatCanBeDraggedAndDeleted()
+        {
+            TrendEditor editor = StartEditor(TrendsFolder());
+            TrendControl tc = editor.DisplayedTrendList[0];
+            tc.Size = new Size(900, 150);
+            CurveItem curve = tc.GraphPane.CurveList[0];
+
+            Mouse(tc, "MyMouseDown", 3.0, 0.0);
+            Assert.Equal(3, curve.NPts);
+            Assert.Equal(1, curve.SelectedIndex);
+            Assert.Equal(3.0, curve.X[1], 1);
+
+            Mouse(tc, "MyMouseMove", 4.0, 100.0);
+            Call(tc, "MyMouseUp", tc, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            Assert.Equal(4.0, curve.X[1], 1);
+            Assert.InRange(curve.Y[1], 95.0, 105.0);
+
+            Mouse(tc, "MyMouseDown", 6.0, 100.0);
+            Assert.Equal(4, curve.NPts);
+            tc.DeleteAllPoints(null, EventArgs.Empty);
+            Assert.Equal(2, curve.NPts);
+        }
+
+        [Fact]
+        public void ZoomHalvesAndRestoresTheValueRange()
+        {
+            TrendEditor editor = StartEditor(TrendsFolder());
+            TrendControl tc = editor.DisplayedTrendList[0];
+            double range = tc.GraphPane.YAxis.Max - tc.GraphPane.YAxis.Min;
+            tc.ZoomIn(0.0);
+            Assert.Equal(range / 2, tc.GraphPane.YAxis.Max - tc.GraphPane.YAxis.Min, 6);
+            tc.ZoomOut(0.0);
+            Assert.Equal(range, tc.GraphPane.YAxis.Max - tc.GraphPane.YAxis.Min, 6);
+            Assert.False(tc.CanZoomOut);
+        }
+
+        [Fact]
+        public void SavedTrendOpensWithTheSamePoints()
+        {
+            string folder = TrendsFolder();
+            TrendEditor editor = StartEditor(folder);
+            TrendControl bp = editor.DisplayedTrendList[1];
+            bp.GraphPane.CurveList[0].AddPoint(2.5, 120.0);
+            bp.AlignCurves();
+            string file = Path.Combine(folder, "saved.tnd");
+            File.WriteAllText(file, "saved.tnd" + Environment.NewLine + bp.Save());
+
+            TrendEditor reopened = NewEditor(folder);
+            Call(reopened, "LoadTrend", file);
+            TrendControl back = reopened.DisplayedTrendList[0];
+            Assert.Equal("Blood pressure", back.GraphPane.Title);
+            Assert.Equal(new[] { 0.0, 2.5, 10.0 }, back.GraphPane.CurveList[0].X);
+            Assert.Equal(new[] { 0.0, 120.0, 0.0 }, back.GraphPane.CurveList[1].Y);
+            Assert.False(back.EditEach);
+        }
+
+        [Fact]
+        public void PrintDrawsEachChartInBlackOnThePage()
+        {
+            TrendEditor editor = StartEditor(TrendsFolder());
+            TrendControl tc = editor.DisplayedTrendList[0];
+            tc.SetBounds(0, 0, 800, 200);
+            tc.GraphPane.CurveList[0].AddPoint(5.0, 250.0);
+            using (var page = new Bitmap(800, 400))
+            using (Graphics g = Graphics.FromImage(page))
+            {
+                g.Clear(Color.White);
+                tc.DrawToPrint(g, 100, false);
+                // Nothing above the offset; the curve, printed black, rises to 250 at 5 minutes,
+                // 100 pixels lower than on the screen.
+                Assert.Equal(Color.White.ToArgb(), page.GetPixel(400, 50).ToArgb());
+                int x = (int)tc.GraphPane.XAxis.Transform(5.0);
+                int y = (int)tc.GraphPane.YAxis.Transform(250.0) + 100;
+                Assert.Equal(Color.Black.ToArgb(), page.GetPixel(x, y).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void ViewerShowsTrendsFromCopyDataMessage()
+        {
+            new CommandLineArgs(new[] { "trendViewer=1", "trendsFolder=" + TrendsFolder() });
+            TrendEditor.editorMode = false;
+            try
+            {
+                var viewer = new TrendViewer();
+                var payload = new MemoryStream();
+                var w = new BinaryWriter(payload);
+                // header: reserved, protocol, history rows, history width, current second,
+                // trend count, min/max rows, all halted
+                foreach (int v in new[] { 0, 1005, 3, 2, 120, 2, 0, 0 }) w.Write(v);
+                for (int i = 0; i < 3; i++)
+                {
+                    // trend id, curve id, seconds, value * 1000: heart rate and SpO2
+                    foreach (int v in new[] { 0, 0, i * 60, (70 + i) * 1000, 2, 0, i * 60, 95000 }) w.Write(v);
+                }
+                foreach (var trend in new[] { new { Name = "Trend A", Id = 0 }, new { Name = "Trend B", Id = 2 } })
+                {
+                    w.Write(Encoding.ASCII.GetBytes(trend.Name + "\0"));
+                    foreach (int v in new[] { 7, 0, 0, 0, 0, 1, trend.Id, 0, 2, 0, 0, 600, 1000 }) w.Write(v);
+                }
+                byte[] data = payload.ToArray();
+
+                IntPtr buffer = Marshal.AllocHGlobal(data.Length);
+                Marshal.Copy(data, 0, buffer, data.Length);
+                var cds = new Win32.COPYDATASTRUCT { dwData = 555, cbData = data.Length, lpData = buffer };
+                IntPtr pcds = Marshal.AllocHGlobal(Marshal.SizeOf(cds));
+                Marshal.StructureToPtr(cds, pcds, false);
+                var handler = new TrendEditor.WindowMessageHandler(viewer);
+                var m = Message.Create(IntPtr.Zero, Win32.WM_COPYDATA, IntPtr.Zero, pcds);
+                Call(handler, "WndProc", m);
+                Call(viewer, "onTimer", viewer, EventArgs.Empty);
+                Marshal.FreeHGlobal(pcds);
+                Marshal.FreeHGlobal(buffer);
+
+                var combo = (ComboBox)Field(viewer, "TrendNamesListbox");
+                Assert.Equal(3, combo.Items.Count);
+                Assert.Equal("Trend B", combo.Items[2]);
+                Assert.Equal(2, viewer.DisplayedTrendList.Count);
+                Assert.Equal("SpO2", viewer.DisplayedTrendList[1].GraphPane.Title);
+                Assert.Equal(2.0, viewer.DisplayedTrendList[0].GraphPane.CursorPos, 6);
+            }
+            finally
+            {
+                TrendEditor.editorMode = true;
+            }
+        }
+    }
+}

@@ -60,7 +60,7 @@ namespace LLEAPSimulatorUpdateService
                 if (!string.IsNullOrEmpty(Controllers.InstallController.ProxyIP))
                 {
                     UpdateService.Log.Info("Setting proxy");
-                    InstallationManager.SetProxy(Controllers.InstallController.ProxyIP + ":" + Controllers.InstallController.ProxyPort);
+                    ServiceImplementation.InstallationManager.SetProxy(Controllers.InstallController.ProxyIP + ":" + Controllers.InstallController.ProxyPort);
                     // The pause gives the proxy change time to take effect before the reachability
                     // request below.
                     Thread.Sleep(6000);
@@ -131,7 +131,7 @@ namespace LLEAPSimulatorUpdateService
             {
                 // The proxy set for the probe is always cleared, whether the check succeeded or
                 // failed.
-                InstallationManager.SetProxy(null);
+                ServiceImplementation.InstallationManager.SetProxy(null);
             }
             // The busy flag is cleared here on the error path. The success path has already
             // cleared it and returned.

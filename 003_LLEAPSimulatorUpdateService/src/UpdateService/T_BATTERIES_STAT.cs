@@ -21,6 +21,7 @@ namespace UpdateService
             Unknown,
             AC,
             Batteries,
+            NonValid,
         };
         private const string Prefix = "T_BATTERIES_STAT";
         public ManikinPowerEnum ManikinPower

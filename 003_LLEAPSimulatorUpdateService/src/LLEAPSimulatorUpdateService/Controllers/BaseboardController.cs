@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Web.Http;
-using LLEAPSimulatorUpdateService.ServiceImplementation;
 using LLEAPSimulatorUpdateService.Models;
 using UpdateService;
 using Swashbuckle.Swagger.Annotations;

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using LLEAPSimulatorUpdateService.ServiceImplementation;
 using LLEAPSimulatorUpdateService.Models;
 using LLEAPSimulatorUpdateService.Exceptions;
 using UpdateService;
@@ -73,7 +72,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
             try
             {
                 Log.Info("API:Install/Prepare:" + seconds + "s");
-                InstallationManager.Prepare(seconds);
+                ServiceImplementation.InstallationManager.Prepare(seconds);
                 return this.Request.CreateResponse(HttpStatusCode.OK);
             }
             catch (Exception ex)

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using LLEAPSimulatorUpdateService.ServiceImplementation;
 using LLEAPSimulatorUpdateService.Models;
 using UpdateService;
 using Swashbuckle.Swagger.Annotations;
@@ -23,7 +22,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
         [HttpGet]
         public ServiceStatus Get()
         {
-            InstallationManager.ReserveExtend(10); // leave it sometimes for entity to download data after requesting status
+            ServiceImplementation.InstallationManager.ReserveExtend(10); // leave it sometimes for entity to download data after requesting status
 
             string gVersion = RegistryAccess.GetLLEAPSomVersion();
             PlatformInfo platformInfo = null;
@@ -36,9 +35,9 @@ namespace LLEAPSimulatorUpdateService.Controllers
             string lastWinUpdate = null;
             string lastWinSearch = null;
 
-            if (InstallationManager.ServicingStatus != null && InstallationManager.ServicingStatus.windows_updates_available != null)
+            if (ServiceImplementation.InstallationManager.ServicingStatus != null && ServiceImplementation.InstallationManager.ServicingStatus.windows_updates_available != null)
             {
-                lastWinSearch = InstallationManager.ServicingStatus.windows_updates_available.date_checked.ToString("yyyy-MM-ddTHH:mm:ss");
+                lastWinSearch = ServiceImplementation.InstallationManager.ServicingStatus.windows_updates_available.date_checked.ToString("yyyy-MM-ddTHH:mm:ss");
             }
 
             try
@@ -57,11 +56,11 @@ namespace LLEAPSimulatorUpdateService.Controllers
                 string filePath = mgr.GetFilePath();
                 if (File.Exists(filePath))
                 {
-                    InstallationManager.ServicingStatus.windows_updates_available = new AvailableWindowsUpdatesSummary(JsonConvert.DeserializeObject<WindowsUpdates>(File.ReadAllText(filePath)));
+                    ServiceImplementation.InstallationManager.ServicingStatus.windows_updates_available = new AvailableWindowsUpdatesSummary(JsonConvert.DeserializeObject<WindowsUpdates>(File.ReadAllText(filePath)));
                 }
                 else
                 {
-                    InstallationManager.ServicingStatus.windows_updates_available = null;
+                    ServiceImplementation.InstallationManager.ServicingStatus.windows_updates_available = null;
                 }
             }
             catch (Exception ex)
@@ -73,15 +72,15 @@ namespace LLEAPSimulatorUpdateService.Controllers
             {
                 status = RegistryAccess.GetServiceStatus().ToString(),
                 write_filter = WindowsPlatformManager.IsEWFEnabled() || WindowsPlatformManager.IsUWFEnabled(),
-                modules = ModuleStatusManager.Modules,
+                modules = ServiceImplementation.ModuleStatusManager.Modules,
                 simulator_name = System.Net.Dns.GetHostName(),
-                simulator_serial = ModuleStatusManager.SimulatorSerial,
+                simulator_serial = ServiceImplementation.ModuleStatusManager.SimulatorSerial,
                 software_environment_version = (platformInfo == null ? null : platformInfo.Image + "@" + WindowsPlatformManager.GetPlatformStatic().ToString()),
-                simulation_master = ModuleStatusManager.SimulationMaster,
-                is_connected_to_power = ModuleStatusManager.IsConnectedToPower,
+                simulation_master = ServiceImplementation.ModuleStatusManager.SimulationMaster,
+                is_connected_to_power = ServiceImplementation.ModuleStatusManager.IsConnectedToPower,
                 last_win_update = lastWinUpdate,
                 last_win_update_search =lastWinSearch,
-                servicing_status = InstallationManager.ServicingStatus
+                servicing_status = ServiceImplementation.InstallationManager.ServicingStatus
             };
         }
 
@@ -94,7 +93,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
         [SwaggerResponse(HttpStatusCode.OK, null, typeof(ModuleStatusModel))]
         public ModuleStatusModel GetModuleStatus(string idmodule)
         {
-            return ModuleStatusManager.GetStatus(idmodule);
+            return ServiceImplementation.ModuleStatusManager.GetStatus(idmodule);
         }
 
         /// <summary>
@@ -174,7 +173,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
                 Log.Info("GetInternetConnectivity");
                 if (!string.IsNullOrEmpty(InstallController.ProxyIP))
                 {
-                    InstallationManager.SetProxy(InstallController.ProxyIP + ":" + InstallController.ProxyPort);
+                    ServiceImplementation.InstallationManager.SetProxy(InstallController.ProxyIP + ":" + InstallController.ProxyPort);
                 }
 
                 Task<bool> t = new Task<bool>(delegate
@@ -218,7 +217,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
             }
             finally
             {
-                InstallationManager.SetProxy(null);
+                ServiceImplementation.InstallationManager.SetProxy(null);
             }
 
             return false;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using LLEAPSimulatorUpdateService.ServiceImplementation;
 using LLEAPSimulatorUpdateService.Models;
 using LLEAPSimulatorUpdateService.Exceptions;
 using UpdateService;
@@ -18,7 +17,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
         public HttpResponseMessage Delete(string idpackage)
         {
             Log.Info("API:Upload/Delete");
-            if (!ModuleStatusManager.MayAlterModule(idpackage))
+            if (!ServiceImplementation.ModuleStatusManager.MayAlterModule(idpackage))
             {
                 return this.Request.CreateResponse(HttpStatusCode.Conflict);
             }

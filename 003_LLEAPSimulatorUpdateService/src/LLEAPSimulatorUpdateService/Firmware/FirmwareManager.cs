@@ -774,7 +774,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 {
                                     try
                                     {
-                                        progress = UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeoutMs: 1000);
+                                        progress = UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeout: 1000);
                                         // A format abort sets the counter to its limit, so the
                                         // catch below raises it past 20 and the install stops at
                                         // once instead of retrying.
@@ -1581,14 +1581,14 @@ namespace LLEAPSimulatorUpdateService.Firmware
             {
                 // Leftover bytes must be drained before REBOOT is sent. A timeout on this read
                 // just means the buffer was already empty.
-                UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeoutMs: 1000); // Clear input buffer (if any left of old messages). Crashes in bootloader if we havent done this
+                UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeout: 1000); // Clear input buffer (if any left of old messages). Crashes in bootloader if we havent done this
             }
             catch {  }
 
 
             UpdateService.BaseboardClient.Instance.WriteRawTCPToStream(Encoding.ASCII.GetBytes("REBOOT"));
         
-            string response = UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeoutMs: 1000); // ack response
+            string response = UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeout: 1000); // ack response
             if (response == null || response.Trim() != "ACK") throw new Exception("Did not receive 'ACK' from reboot command");
             Disconnect();
             Thread.Sleep(30000); // Give baseboard time to reset before trying to connect again

@@ -17,7 +17,6 @@ namespace LLEAPSimulatorUpdateService.Framework {
 		protected override BindingParameterCollection OnConfigureBinding( HttpBinding httpBinding ) {
 			httpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
 			httpBinding.Security.Mode = HttpBindingSecurityMode.Transport;
-			this.ClientCredentialType = HttpClientCredentialType.Basic;
 			this.UserNamePasswordValidator = new MyCustomUserNameValidator();
 
 			return base.OnConfigureBinding(httpBinding);

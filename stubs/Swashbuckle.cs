@@ -142,6 +142,7 @@ namespace Swashbuckle.Application
             if (configure != null)
                 configure(new SwaggerUiConfig());
             configuration.Routes.MapHttpRoute("swagger_ui", "swagger/ui/index", null, null, new SwaggerUiHandler(configuration));
+            configuration.Routes.MapHttpRoute("swagger_ui_shortcut", "swagger", null, null, new RedirectHandler("swagger/ui/index"));
         }
     }
 
@@ -219,6 +220,23 @@ namespace Swashbuckle.Application
             string json = JsonConvert.SerializeObject(document, docs.Indented ? Formatting.Indented : Formatting.None,
                 new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+        }
+    }
+
+    internal class RedirectHandler : HttpMessageHandler
+    {
+        private readonly string target;
+
+        public RedirectHandler(string target)
+        {
+            this.target = target;
+        }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = new HttpResponseMessage(HttpStatusCode.MovedPermanently);
+            response.Headers.Location = new Uri(request.RequestUri, "/" + target);
+            return Task.FromResult(response);
         }
     }
 

@@ -33,16 +33,32 @@ namespace LLEAPSimulatorUpdateService
                 }
 
                 var stop = new ManualResetEvent(false);
-                Console.CancelKeyPress += (sender, e) =>
-                {
-                    e.Cancel = true;
-                    stop.Set();
-                };
+                if (Type.GetType("Mono.Runtime") != null)
+                    StopOnSignal(stop);
+                else
+                    Console.CancelKeyPress += (sender, e) =>
+                    {
+                        e.Cancel = true;
+                        stop.Set();
+                    };
                 service.OnStart(args);
                 Console.WriteLine("Running; press Ctrl-C to stop.");
                 stop.WaitOne();
                 service.OnStop();
             }
+        }
+
+        /// <summary>
+        /// Under Mono, Ctrl-C (SIGINT) or SIGTERM sets stop.
+        /// </summary>
+        static void StopOnSignal(ManualResetEvent stop)
+        {
+            var signals = new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM) };
+            new Thread(() =>
+            {
+                Mono.Unix.UnixSignal.WaitAny(signals);
+                stop.Set();
+            }) { IsBackground = true }.Start();
         }
     }
 }

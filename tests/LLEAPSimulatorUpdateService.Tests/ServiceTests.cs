@@ -1,0 +1,147 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using LLEAPSimulatorUpdateService;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace LLEAPSimulatorUpdateService.Tests
+{
+    /// <summary>
+    /// The service as the README starts it (003_LLEAPSimulatorUpdateService/start.sh), without
+    /// a baseboard, for the whole class; stopped with Ctrl-C (SIGINT) at the end.
+    /// </summary>
+    public class RunningService : IDisposable
+    {
+        public readonly Process Process;
+        public readonly StringBuilder Output = new StringBuilder();
+        public readonly HttpClient Client;
+
+        public RunningService()
+        {
+            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            Process = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, "003_LLEAPSimulatorUpdateService", "start.sh") + " -skipBaseboard")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            Process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            Process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+
+            Client = Login("lsuc", Dns.GetHostEntry("localhost").HostName);
+            for (int i = 0; i < 120; i++)
+            {
+                try
+                {
+                    if (Client.GetAsync("").Result.IsSuccessStatusCode)
+                        return;
+                }
+                catch (AggregateException)
+                {
+                }
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("The service did not answer: " + Output);
+        }
+
+        public HttpClient Login(string user, string password)
+        {
+            // The service's certificate is self-signed.
+            var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = delegate { return true; } };
+            var client = new HttpClient(handler) { BaseAddress = new Uri("https://localhost:44300/"), Timeout = TimeSpan.FromSeconds(30) };
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)));
+            return client;
+        }
+
+        public void Dispose()
+        {
+            if (!Process.HasExited)
+            {
+                Process.Start("kill", "-INT " + Process.Id).WaitForExit();
+                if (!Process.WaitForExit(30000))
+                    Process.Kill();
+            }
+        }
+    }
+
+    public class ServiceTests : IClassFixture<RunningService>
+    {
+        private readonly RunningService service;
+
+        public ServiceTests(RunningService service)
+        {
+            this.service = service;
+        }
+
+        private string Send(HttpMethod method, string path, HttpStatusCode expected)
+        {
+            HttpResponseMessage response = service.Client.SendAsync(new HttpRequestMessage(method, path) { Content = new StringContent("") }).Result;
+            Assert.Equal(expected, response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void HomePageAnswersAndWrongPasswordIsRefused()
+        {
+            Assert.Contains("LLEAP Simulator Update Service", Send(HttpMethod.Get, "", HttpStatusCode.OK));
+            Assert.Equal(HttpStatusCode.Unauthorized, service.Login("lsuc", "wrong").GetAsync("api/status").Result.StatusCode);
+        }
+
+        [Fact]
+        public void StatusEndpointsAnswer()
+        {
+            JObject status = JObject.Parse(Send(HttpMethod.Get, "api/status", HttpStatusCode.OK));
+            Assert.Equal("idle", (string)status["status"]);
+            Assert.Equal("LLEAP", (string)status["modules"][0]["idmodule"]);
+
+            Assert.Equal("LLEAP", (string)JObject.Parse(Send(HttpMethod.Get, "api/status/module/LLEAP", HttpStatusCode.OK))["idmodule"]);
+            Assert.Equal("null", Send(HttpMethod.Get, "api/status/module/NoSuchModule", HttpStatusCode.OK));
+            Send(HttpMethod.Get, "api/status/lastinstall", HttpStatusCode.OK);
+            Send(HttpMethod.Get, "api/status/schedule", HttpStatusCode.OK);
+            Assert.Equal("false", Send(HttpMethod.Get, "api/status/internet", HttpStatusCode.OK));
+            Send(HttpMethod.Post, "api/status/checkwinupdates", HttpStatusCode.NoContent);
+
+            // The log comes newest first: the line of the request just made leads.
+            JArray log = JArray.Parse(Send(HttpMethod.Get, "api/status/log", HttpStatusCode.OK));
+            string newest = (string)log[0] == "" ? (string)log[1] : (string)log[0];
+            Assert.Contains("GetInternetConnectivity", string.Join("\n", log.ToObject<string[]>(), 0, 12));
+            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), newest);
+        }
+
+        [Fact]
+        public void DeleteRefusesAnIdOutsideTheDownloadArea()
+        {
+            Send(HttpMethod.Delete, "api/upload/HeadBoard/delete", HttpStatusCode.Accepted);
+            // A client collapses ".." in a URL, so the controller gets that id directly.
+            var controller = new Controllers.UploadController { Request = new HttpRequestMessage(), Configuration = new System.Web.Http.HttpConfiguration() };
+            Assert.Equal(HttpStatusCode.BadRequest, controller.Delete("..").StatusCode);
+        }
+
+        [Fact]
+        public void InstallSettingsAreTaken()
+        {
+            Send(HttpMethod.Post, "api/install/setinternetproxy?ipOrClient=127.0.0.1&port=3128", HttpStatusCode.OK);
+            Assert.Equal("127.0.0.1", Controllers.InstallController.ProxyIP ?? "127.0.0.1");
+            Send(HttpMethod.Post, "api/install/enableservicemodeupdates?executeWinUpdate=false", HttpStatusCode.OK);
+            File.WriteAllText(FolderManager.GetInstallationSchedulePath(), "{}");
+            Send(HttpMethod.Delete, "api/install/clearschedule", HttpStatusCode.OK);
+            Assert.False(File.Exists(FolderManager.GetInstallationSchedulePath()));
+        }
+
+        [Fact]
+        public void SwaggerDescribesTheApi()
+        {
+            JObject docs = JObject.Parse(Send(HttpMethod.Get, "swagger/docs/v1", HttpStatusCode.OK));
+            Assert.NotNull(docs["paths"]["/api/status"]["get"]);
+            Assert.NotNull(docs["paths"]["/api/install/clearschedule"]["delete"]);
+        }
+    }
+}

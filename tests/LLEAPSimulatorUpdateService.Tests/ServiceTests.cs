@@ -24,6 +24,10 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public RunningService()
         {
+            // Each run starts from an empty download area and an idle service.
+            if (Directory.Exists(FolderManager.GetDownloadArea()))
+                Directory.Delete(FolderManager.GetDownloadArea(), true);
+            RegistryAccess.SetServiceStatus(ServiceStatusEnum.idle);
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
             Process = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, "003_LLEAPSimulatorUpdateService", "start.sh") + " -skipBaseboard")
             {
@@ -81,9 +85,9 @@ namespace LLEAPSimulatorUpdateService.Tests
             this.service = service;
         }
 
-        private string Send(HttpMethod method, string path, HttpStatusCode expected)
+        private string Send(HttpMethod method, string path, HttpStatusCode expected, string body = "")
         {
-            HttpResponseMessage response = service.Client.SendAsync(new HttpRequestMessage(method, path) { Content = new StringContent("") }).Result;
+            HttpResponseMessage response = service.Client.SendAsync(new HttpRequestMessage(method, path) { Content = new StringContent(body) }).Result;
             Assert.Equal(expected, response.StatusCode);
             return response.Content.ReadAsStringAsync().Result;
         }
@@ -142,6 +146,55 @@ namespace LLEAPSimulatorUpdateService.Tests
             JObject docs = JObject.Parse(Send(HttpMethod.Get, "swagger/docs/v1", HttpStatusCode.OK));
             Assert.NotNull(docs["paths"]["/api/status"]["get"]);
             Assert.NotNull(docs["paths"]["/api/install/clearschedule"]["delete"]);
+        }
+    
+        private static string Md5(string text)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+        }
+
+        [Fact]
+        public void FirmwareUploadIsVerifiedByItsMd5()
+        {
+            const string hex = ":0400000001020304F2\n:00000001FF\n";
+            string manifest = "{\"identifier\":\"ValveBoard\",\"version\":\"1.2.0.0\",\"updater\":\"PIC24HexParser\",\"filename\":\"valve.hex\",\"md5Hash\":\"" + Md5(hex) + "\"}";
+            Send(HttpMethod.Post, "api/upload/ValveBoard/manifest", HttpStatusCode.OK, manifest);
+            JObject module = JObject.Parse(Send(HttpMethod.Post, "api/upload/ValveBoard/payload", HttpStatusCode.OK, hex));
+            Assert.Equal("", (string)module["action_error"]);
+            Assert.Equal("1.2.0.0", (string)JObject.Parse(Send(HttpMethod.Get, "api/status/module/ValveBoard", HttpStatusCode.OK))["firmware_manifest"]["version"]);
+            Assert.True(File.Exists(Path.Combine(FolderManager.GetModuleDownloadArea("ValveBoard"), "ValveBoard.firmware.hex")));
+
+            module = JObject.Parse(Send(HttpMethod.Post, "api/upload/ValveBoard/payload", HttpStatusCode.BadRequest, hex + "corrupted"));
+            Assert.Equal("Upload verification failed", (string)module["action_error"]);
+        }
+
+        [Fact]
+        public void UnsignedSoftwareIsRefusedAndItsInstallEndsInError()
+        {
+            const string payload = "MZ not a signed installer";
+            string manifest = "{\"idpackage\":\"SimTool\",\"version\":\"1.0.0\",\"md5\":\"" + Md5(payload) + "\",\"size_bytes\":" + payload.Length + ",\"payload_format\":\"exe\"}";
+            Send(HttpMethod.Post, "api/upload/SimTool/manifest", HttpStatusCode.OK, manifest);
+            JObject module = JObject.Parse(Send(HttpMethod.Post, "api/upload/SimTool/payload", HttpStatusCode.BadRequest, payload));
+            Assert.Equal("Upload verification failed", (string)module["action_error"]);
+
+            Send(HttpMethod.Post, "api/install/start/SimTool", HttpStatusCode.OK);
+            for (int i = 0; i < 50 && !(bool)JObject.Parse(Send(HttpMethod.Get, "api/status/module/SimTool", HttpStatusCode.OK))["action_executed"]; i++)
+                Thread.Sleep(200);
+            JObject result = JObject.Parse(Send(HttpMethod.Get, "api/status/lastinstall", HttpStatusCode.OK));
+            Assert.Equal("SimTool", (string)result["executed"][0]["idmodule"]);
+            Assert.Equal("Upload verification failed", (string)result["executed"][0]["error"]);
+            Assert.Equal("null", Send(HttpMethod.Get, "api/status/schedule", HttpStatusCode.OK));
+        }
+
+        [Fact]
+        public void InstallWithNothingToInstallAndWindowsUpdateOfflineAnswerNotFound()
+        {
+            // No board answers here, so a board's firmware has no version to replace.
+            Send(HttpMethod.Post, "api/install/start/HeadBoard", HttpStatusCode.NotFound);
+            JObject answer = JObject.Parse(Send(HttpMethod.Post, "api/install/windowsupdate", HttpStatusCode.NotFound));
+            Assert.Contains("WebException", (string)answer["servicing_status"]["windows_updates_available"]["error"]);
+            Assert.False((bool)JObject.Parse(Send(HttpMethod.Get, "api/status", HttpStatusCode.OK))["servicing_status"]["windows_update_running"]);
         }
     }
 }

@@ -246,7 +246,8 @@ namespace LLEAPSimulatorUpdateService
             if (_abort)
                 return InstallationStatusResult.ShutDown;
 
-            if (schedule.NeedReboot(_moduleStatusManager))
+            // Only a step that ran can need a reboot.
+            if (schedule.executed.Any(step => string.IsNullOrEmpty(step.error)) && schedule.NeedReboot(_moduleStatusManager))
             {
                 Log.Info("The installation needs a reboot");
                 RegistryAccess.SetServiceStatus(ServiceStatusEnum.reboot_into_protected);

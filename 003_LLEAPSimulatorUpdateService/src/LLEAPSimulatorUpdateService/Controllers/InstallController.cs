@@ -64,6 +64,91 @@ namespace LLEAPSimulatorUpdateService.Controllers
             return this.Request.CreateResponse(HttpStatusCode.OK);
         }
 
+        /// <summary>
+        /// Installs every uploaded module that may be installed.
+        /// </summary>
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.OK, null)]
+        [SwaggerResponse(HttpStatusCode.Conflict)]
+        [SwaggerResponse(HttpStatusCode.NotFound)]
+        [SwaggerResponse(HttpStatusCode.PreconditionFailed)]
+        [SwaggerResponse(HttpStatusCode.ServiceUnavailable)]
+        public HttpResponseMessage StartInstall()
+        {
+            return Start("StartInstall", () => ServiceImplementation.InstallationManager.StartInstall(null));
+        }
+
+        /// <summary>
+        /// Installs the listed modules (ids separated by commas).
+        /// </summary>
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.OK, null)]
+        [SwaggerResponse(HttpStatusCode.Conflict)]
+        [SwaggerResponse(HttpStatusCode.NotFound)]
+        [SwaggerResponse(HttpStatusCode.PreconditionFailed)]
+        [SwaggerResponse(HttpStatusCode.ServiceUnavailable)]
+        public HttpResponseMessage StartInstallModule(string idmodules)
+        {
+            return Start("StartInstallModule:" + idmodules, () => ServiceImplementation.InstallationManager.StartInstall(idmodules.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)));
+        }
+
+        /// <summary>
+        /// Looks for Windows updates and installs them.
+        /// </summary>
+        [HttpPost]
+        [SwaggerResponse(HttpStatusCode.OK, null)]
+        [SwaggerResponse(HttpStatusCode.Conflict)]
+        [SwaggerResponse(HttpStatusCode.Forbidden)]
+        [SwaggerResponse(HttpStatusCode.NotFound)]
+        [SwaggerResponse(HttpStatusCode.ServiceUnavailable)]
+        public HttpResponseMessage StartWindowsUpdate()
+        {
+            return Start("StartWindowsUpdate", () => ServiceImplementation.InstallationManager.StartWindowsUpdate());
+        }
+
+        private HttpResponseMessage Start(string action, Action start)
+        {
+            try
+            {
+                Log.Info("API:Install/" + action);
+                start();
+                return this.Request.CreateResponse(HttpStatusCode.OK);
+            }
+            catch (InstallationInProgressException)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.Conflict, "Installation in progress");
+            }
+            catch (ModuleAlreadyPerfomingActionException ex)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.Conflict, ex.ToString());
+            }
+            catch (SimulationOngoingException)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.Conflict, "Simulation ongoing");
+            }
+            catch (NoUpdatesAvailableToInstallException)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.NotFound, new { message = "No updates available to install", servicing_status = ServiceImplementation.InstallationManager.ServicingStatus });
+            }
+            catch (NotConnectedToPowerException)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.PreconditionFailed, "Not connected to power");
+            }
+            catch (OnlyAvailableOnWin10Exception)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.Forbidden, "Only available on Windows 10");
+            }
+            catch (WaitingForWindowsUpdateException)
+            {
+                return this.Request.CreateResponse(HttpStatusCode.ServiceUnavailable, "Waiting for Windows Update");
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error starting " + action);
+                return this.Request.CreateResponse(HttpStatusCode.InternalServerError);
+            }
+        }
+
         [HttpPost]
         [SwaggerResponse(HttpStatusCode.OK, null)]
         [SwaggerResponse(HttpStatusCode.Conflict)]

@@ -1,11 +1,14 @@
 // Stand-in for the manikin's baseboard, a device this machine lacks. It listens on 127.0.0.1 on
 // the baseboard's ports and answers what the update service's FirmwareManager sends, with the
 // message ids the service sets (T_MESSAGE_TYPES.cs): the serial number, each board's application
-// and boot version, the battery status, and the boot sequence of the boards that are programmed
+// and boot version, the battery status, the boot sequence of the boards that are programmed
 // with Intel HEX rows (enter boot, erase, boot version, program rows, enable user program, exit
-// boot). Its boards, their versions and the serial come from its App.config. The rows a board is
-// sent are kept in ReceivedFolder/<board>.bin; an image that holds the text "VERSION=a.b.c.d" is
-// then reported as that version, as a real board reports the version of its firmware.
+// boot), the raw baseboard image on the boot loader port (UPDATE, the image, progress, DONE,
+// REBOOT), and the class-23 file transfer to the baseboard's file system (open, size, data, CRC).
+// Its boards, their versions and the serial come from its App.config. What a board is sent is
+// kept in ReceivedFolder: <board>.bin, and the transferred files under BaseBoardFFS/. An image
+// that holds the text "VERSION=a.b.c.d" is then reported as that version, as a real board
+// reports the version of its firmware.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -41,7 +44,7 @@ namespace Baseboard
             new[] { "NiBPOscLeftArm", "NIBP_OSC_LEFT_B", "M_NIBP_OSC_LEFT_B_" }, new[] { "NiBPOscRightArm", "NIBP_OSC_RIGHT_B", "M_NIBP_OSC_RIGHT_B_" },
             new[] { "ConvulsionLeftArm", "CONVULSION_LEFT_ARM_B", "M_CONVULSION_LEFT_ARM_B_" }, new[] { "ConvulsionRightArm", "CONVULSION_RIGHT_ARM_B", "M_CONVULSION_RIGHT_ARM_B_" },
             new[] { "PulseLeftArm", "PULSE_LEFT_ARM_B", "M_PULSE_LEFT_ARM_B_" }, new[] { "PulseRightArm", "PULSE_RIGHT_ARM_B", "M_PULSE_RIGHT_ARM_B_" },
-            new[] { "IVBoard", "DRUG_EV", "M_IV_B_" }
+            new[] { "IVBoard", "DRUG_EV", "M_IV_B_" }, new[] { "BaseBoardFFS", "", "M_FS_" }
         };
 
         static readonly byte[] PreHeader = Encoding.ASCII.GetBytes("SAPSPROTOCOL://");
@@ -68,19 +71,128 @@ namespace Baseboard
             {
                 var listener = new TcpListener(IPAddress.Loopback, int.Parse(settings[port]));
                 listener.Start();
-                new Thread(() => Accept(listener)) { IsBackground = true }.Start();
+                Action<TcpClient> serve = port == "BootloaderPort" ? (Action<TcpClient>)ServeBootloader : Serve;
+                new Thread(() => Accept(listener, serve)) { IsBackground = true }.Start();
             }
             Console.WriteLine("Baseboard stand-in: serial " + serial + ", boards " + string.Join(", ", Boards.Select(b => b.Name + " " + b.Software)));
             Thread.Sleep(Timeout.Infinite);
         }
 
-        static void Accept(TcpListener listener)
+        static void Accept(TcpListener listener, Action<TcpClient> serve)
         {
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                new Thread(() => serve(client)) { IsBackground = true }.Start();
             }
+        }
+
+        /// <summary>
+        /// The baseboard's boot loader: "UPDATE" with the image's size (little-endian, bytes 7 to
+        /// 10) is acknowledged, the image is received with its progress in bytes ("n;"), then
+        /// "DONE"; "REBOOT" is acknowledged.
+        /// </summary>
+        static void ServeBootloader(TcpClient client)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] buffer = new byte[65536];
+                MemoryStream image = null;
+                long size = 0;
+                int read;
+                Action<string> send = text => { byte[] bytes = Encoding.ASCII.GetBytes(text); stream.Write(bytes, 0, bytes.Length); };
+                try
+                {
+                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        if (image != null)
+                        {
+                            image.Write(buffer, 0, (int)Math.Min(read, size - image.Length));
+                            send(image.Length + ";");
+                            if (image.Length == size)
+                            {
+                                lock (Boards)
+                                    Received(Boards.First(b => b.Name == "BaseBoard"), image.ToArray());
+                                image = null;
+                                send("DONE");
+                            }
+                            continue;
+                        }
+                        string command = Encoding.ASCII.GetString(buffer, 0, Math.Min(read, 6));
+                        if (command == "UPDATE" && read >= 12)
+                        {
+                            size = buffer[7] | (buffer[8] << 8) | (buffer[9] << 16) | ((long)buffer[10] << 24);
+                            image = new MemoryStream();
+                            send("ACK");
+                        }
+                        else if (command == "REBOOT")
+                            send("ACK");
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Keeps an image a board received, and takes the version it holds.
+        /// </summary>
+        static void Received(Board board, byte[] image)
+        {
+            File.WriteAllBytes(Path.Combine(receivedFolder, board.Name + ".bin"), image);
+            Match version = Regex.Match(Encoding.ASCII.GetString(image), @"VERSION=(\d+\.\d+\.\d+\.\d+)");
+            if (version.Success)
+                board.Software = Version.Parse(version.Groups[1].Value);
+            Console.WriteLine(board.Name + ": received " + image.Length + " bytes, now version " + board.Software);
+        }
+
+        static string transferName;
+        static MemoryStream transfer;
+
+        /// <summary>
+        /// The class-23 transfer of a file to the baseboard's file system: 1 opens a file by
+        /// name, 5 gives its size, 2 carries data, 3 the CRC of the whole file; each is answered
+        /// with message 4, data 1 for accepted, 0 for refused.
+        /// </summary>
+        static DataPacket FileTransfer(byte msgId, byte[] data)
+        {
+            bool accepted = true;
+            switch (msgId)
+            {
+                case 1:
+                    transferName = Encoding.ASCII.GetString(data).TrimStart('\\').Replace('\\', '/');
+                    transfer = new MemoryStream();
+                    break;
+                case 5:
+                    accepted = transfer != null;
+                    break;
+                case 2:
+                    accepted = transfer != null;
+                    if (accepted)
+                        transfer.Write(data, 0, data.Length);
+                    break;
+                case 3:
+                    byte[] file = transfer == null ? new byte[0] : transfer.ToArray();
+                    ushort crc = new ManikinUpdateClient.CalculateCRC().CalcCRC(file);
+                    accepted = transfer != null && data.Length == 2 && crc == ((data[0] << 8) | data[1]);
+                    if (accepted)
+                    {
+                        string path = Path.Combine(receivedFolder, "BaseBoardFFS", transferName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        File.WriteAllBytes(path, file);
+                        Console.WriteLine("BaseBoardFFS: received " + transferName + ", " + file.Length + " bytes");
+                        Match version = Regex.Match(Encoding.ASCII.GetString(file), @"VERSION=(\d+\.\d+\.\d+\.\d+)");
+                        if (version.Success)
+                            Boards.First(b => b.Name == "BaseBoardFFS").Software = Version.Parse(version.Groups[1].Value);
+                    }
+                    transfer = null;
+                    break;
+                default:
+                    return null;
+            }
+            return Reply(23, 4, new byte[] { (byte)(accepted ? 1 : 0) });
         }
 
         /// <summary>
@@ -172,6 +284,8 @@ namespace Baseboard
                     return Reply(18, 39, new byte[] { 1, 0, 100, 0xFF, 0xFF, 1, 0, 100, 0xFF, 0xFF });
                 if (classId == 7)
                     return Boot(msgId, request.getData);
+                if (classId == (byte)T_SIGNAL.C_FILE_TRANSFER)
+                    return FileTransfer(msgId, request.getData);
                 return null;
             }
         }
@@ -189,6 +303,9 @@ namespace Baseboard
             Func<string, byte[], DataPacket> reply = (response, bytes) => Reply(7, (byte)(T_BOOT_TYPES)Enum.Parse(typeof(T_BOOT_TYPES), board.BootPrefix + response), bytes);
             switch (step)
             {
+                case "REQ_VER":
+                    // The file system's version is text.
+                    return reply("RESP_VER", Encoding.ASCII.GetBytes(board.Software.ToString()));
                 case "ENTER_BOOT":
                     board.Received = new MemoryStream();
                     return reply("BOOT_RESP", new byte[] { 1 });
@@ -207,14 +324,7 @@ namespace Baseboard
                     return reply("BOOT_RESP", new byte[] { (byte)(board.Received != null && board.Received.Length > 0 ? 1 : 0) });
                 case "EXIT_BOOT":
                     if (board.Received != null && board.Received.Length > 0)
-                    {
-                        byte[] image = board.Received.ToArray();
-                        File.WriteAllBytes(Path.Combine(receivedFolder, board.Name + ".bin"), image);
-                        Match version = Regex.Match(Encoding.ASCII.GetString(image), @"VERSION=(\d+\.\d+\.\d+\.\d+)");
-                        if (version.Success)
-                            board.Software = Version.Parse(version.Groups[1].Value);
-                        Console.WriteLine(board.Name + ": received " + image.Length + " bytes, now version " + board.Software);
-                    }
+                        Received(board, board.Received.ToArray());
                     board.Received = null;
                     return reply("BOOT_RESP", new byte[] { 1 });
             }

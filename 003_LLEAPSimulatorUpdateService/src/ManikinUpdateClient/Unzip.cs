@@ -20,7 +20,7 @@ namespace ManikinUpdateClient
             String directoryName, fileName;
             Guid tempdir = Guid.NewGuid();
 
-            directoryName = Path.GetDirectoryName(tempDir + tempdir.ToString() + "\\") + "\\";
+            directoryName = Path.GetDirectoryName(tempDir + tempdir.ToString() + Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             String rootFullPath = Path.GetFullPath(directoryName);
 
             while ((theEntry = s.GetNextEntry()) != null)
@@ -31,7 +31,7 @@ namespace ManikinUpdateClient
                 string directoryName1 = Path.GetDirectoryName(directoryName + theEntry.Name);
                 String fileName1 = Path.GetFileName(theEntry.Name);
 
-                String entryFullDir = Path.GetFullPath(directoryName1).TrimEnd('\\') + "\\";
+                String entryFullDir = Path.GetFullPath(directoryName1).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!entryFullDir.StartsWith(rootFullPath, StringComparison.OrdinalIgnoreCase))
                 {
                     s.Close();
@@ -45,7 +45,7 @@ namespace ManikinUpdateClient
 
                 if (fileName1 != String.Empty)
                 {
-                    FileStream streamWriter = File.Create(directoryName1 + "\\" + fileName1);
+                    FileStream streamWriter = File.Create(directoryName1 + Path.DirectorySeparatorChar + fileName1);
 
                     int size = 0;
                     int totalsize = 0;

@@ -1,0 +1,130 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using System.Threading;
+using LLEAPSimulatorUpdateService.Firmware;
+using LLEAPSimulatorUpdateService.Models;
+using Xunit;
+
+namespace LLEAPSimulatorUpdateService.Tests
+{
+    /// <summary>
+    /// The stand-in baseboard (stubs/Baseboard) with its own settings, and a FirmwareManager
+    /// initialized against it in this process.
+    /// </summary>
+    public class StandInBaseboard : IDisposable
+    {
+        public const string Received = "/tmp/baseboard-received";
+        public readonly Process Process;
+        public readonly FirmwareManager Firmware = new FirmwareManager();
+        public readonly ModuleStatusManager Modules = new ModuleStatusManager();
+
+        public StandInBaseboard()
+        {
+            if (Directory.Exists(Received))
+                Directory.Delete(Received, true);
+            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            Process = Process.Start(new ProcessStartInfo("mono", Path.Combine(root, "stubs", "Baseboard", "bin", "Debug", "net48", "Baseboard.exe"))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Process.StandardOutput.ReadLine();
+            Firmware.Initialize(null);
+            Modules.Initialize(Firmware);
+        }
+
+        public void Dispose()
+        {
+            Firmware.Disconnect(true);
+            Process.Kill();
+        }
+    }
+
+    public class FirmwareTests : IClassFixture<StandInBaseboard>
+    {
+        private readonly StandInBaseboard board;
+
+        public FirmwareTests(StandInBaseboard board)
+        {
+            this.board = board;
+        }
+
+        private string Payload(string name, byte[] content)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + name);
+            File.WriteAllBytes(path, content);
+            return path;
+        }
+
+        private static string IntelHex(string text)
+        {
+            byte[] data = Encoding.ASCII.GetBytes(text);
+            var hex = new StringBuilder(":020000040800F2\n");
+            for (int offset = 0; offset < data.Length; offset += 16)
+            {
+                int length = Math.Min(16, data.Length - offset);
+                var record = new byte[4 + length];
+                record[0] = (byte)length;
+                record[1] = (byte)(offset >> 8);
+                record[2] = (byte)offset;
+                Array.Copy(data, offset, record, 4, length);
+                int sum = 0;
+                foreach (byte b in record) sum += b;
+                hex.Append(":" + BitConverter.ToString(record).Replace("-", "") + ((-sum) & 0xFF).ToString("X2") + "\n");
+            }
+            return hex.Append(":00000001FF\n").ToString();
+        }
+
+        [Fact]
+        public void StartReadsTheBoardsVersionsAndTheSerial()
+        {
+            Assert.Equal("SM3G-000123", board.Firmware.SimulatorSerial);
+            Assert.Equal("3.2.0.10", board.Firmware.GetBoard("BaseBoard").software_version);
+            Assert.Equal("2.0.0.4", board.Modules.GetStatus("HeadBoard").version);
+            Assert.Null(board.Firmware.GetBoard("ValveBoard").software_version);
+            Assert.Equal(PowerStatusEnum.Connected, board.Firmware.PollIsConnectedToPower());
+        }
+
+        [Fact]
+        public void HexInstallProgramsTheBoardWhichThenReportsTheNewVersion()
+        {
+            string image = "FIRMWARE VERSION=1.1.0.0 ROWS...";
+            var manifest = new FirmwareManifest { identifier = "SpO2LeftArm", version = "1.1.0.0", updater = FirmwareManifest.UPDATER_STM32_v2, filename = "spo2.hex" };
+            int progress = -1;
+            board.Firmware.Install(board.Modules, "SpO2LeftArm", Payload(".hex", Encoding.ASCII.GetBytes(IntelHex(image))), manifest, p => progress = p, false);
+            Assert.Equal(100, progress);
+            Assert.Contains(image, Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(StandInBaseboard.Received, "SpO2LeftArm.bin"))));
+
+            var reread = new FirmwareManager();
+            reread.Initialize(null);
+            Assert.Equal("1.1.0.0", reread.GetBoard("SpO2LeftArm").software_version);
+            reread.Disconnect(true);
+        }
+
+        [Fact]
+        public void FileSystemZipIsTransferredFileByFile()
+        {
+            string zip = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(archive.CreateEntry("web/index.html").Open())) writer.Write("<html>index</html>");
+                using (var writer = new StreamWriter(archive.CreateEntry("version.txt").Open())) writer.Write("VERSION=3.3.0.0");
+            }
+            var manifest = new FirmwareManifest { identifier = "BaseBoardFFS", version = "3.3.0.0", updater = FirmwareManifest.UPDATER_BASEBOARDFFS, filename = "ffs.zip" };
+            board.Firmware.Install(board.Modules, "BaseBoardFFS", zip, manifest, null, false);
+            Assert.Equal("<html>index</html>", File.ReadAllText(Path.Combine(StandInBaseboard.Received, "BaseBoardFFS", "web", "index.html")));
+        }
+
+        [Fact]
+        public void InstallingTheVersionABoardHasIsSkipped()
+        {
+            var manifest = new FirmwareManifest { identifier = "HeadBoard", version = "2.0.0.4", updater = FirmwareManifest.UPDATER_PIC24, filename = "head.hex" };
+            Exception skipped = Assert.ThrowsAny<Exception>(() =>
+                board.Firmware.Install(board.Modules, "HeadBoard", Payload(".hex", Encoding.ASCII.GetBytes(IntelHex("HEAD"))), manifest, null, false));
+            Assert.Equal(ModuleStatusModel.Error_SkippedSameVersion, skipped.Message);
+        }
+    }
+}

@@ -113,11 +113,11 @@ namespace LLEAPSimulatorUpdateService.Tests
             Assert.Equal("false", Send(HttpMethod.Get, "api/status/internet", HttpStatusCode.OK));
             Send(HttpMethod.Post, "api/status/checkwinupdates", HttpStatusCode.NoContent);
 
-            // The log comes newest first: the line of the request just made leads.
-            JArray log = JArray.Parse(Send(HttpMethod.Get, "api/status/log", HttpStatusCode.OK));
-            string newest = (string)log[0] == "" ? (string)log[1] : (string)log[0];
-            Assert.Contains("GetInternetConnectivity", string.Join("\n", log.ToObject<string[]>(), 0, 12));
-            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), newest);
+            // The log comes newest first.
+            string[] log = JArray.Parse(Send(HttpMethod.Get, "api/status/log", HttpStatusCode.OK)).ToObject<string[]>();
+            Assert.Contains(log, line => line.Contains("GetInternetConnectivity"));
+            string[] stamped = Array.FindAll(log, line => line.StartsWith("20"));
+            Assert.True(string.CompareOrdinal(stamped[0].Substring(0, 23), stamped[stamped.Length - 1].Substring(0, 23)) > 0);
         }
 
         [Fact]

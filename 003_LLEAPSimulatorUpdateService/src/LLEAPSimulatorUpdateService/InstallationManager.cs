@@ -246,6 +246,13 @@ namespace LLEAPSimulatorUpdateService
             if (_abort)
                 return InstallationStatusResult.ShutDown;
 
+            // Boards that took new firmware report their new versions.
+            if (schedule.executed.Any(step => IsFirmware(step.idmodule) && string.IsNullOrEmpty(step.error)))
+            {
+                _firmwareManager.Initialize(_firmwareManager.m_IPAdress.ToString());
+                _moduleStatusManager.Initialize(_firmwareManager);
+            }
+
             // Only a step that ran can need a reboot.
             if (schedule.executed.Any(step => string.IsNullOrEmpty(step.error)) && schedule.NeedReboot(_moduleStatusManager))
             {

@@ -331,7 +331,10 @@ namespace LLEAPSimulatorUpdateService
             File.Delete(FolderManager.GetInstallationSchedulePath());
         }
 
-        private static bool IsFirmware(string idmodule)
+        /// <summary>
+        /// Whether a module id names a firmware board.
+        /// </summary>
+        internal static bool IsFirmware(string idmodule)
         {
             FirmwareDefines.FirmwareBoardType board;
             return Enum.TryParse(idmodule, out board);

@@ -56,8 +56,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
             {
                 // FileHandler seeks in the body, which the self-host only allows once buffered.
                 this.Request.Content.LoadIntoBufferAsync().Wait();
-                Firmware.FirmwareDefines.FirmwareBoardType board;
-                if (Enum.TryParse(idpackage, out board))
+                if (InstallationManager.IsFirmware(idpackage))
                 {
                     string target = FolderManager.GetFirmwareManifestFilePath(idpackage);
                     Receive(this.Request, target, false);

@@ -119,6 +119,20 @@ namespace LLEAPSimulatorUpdateService.Tests
         }
 
         [Fact]
+        public void RawBaseboardImageGoesThroughTheBootLoader()
+        {
+            byte[] image = Encoding.ASCII.GetBytes("BASEBOARD IMAGE VERSION=3.3.0.1 " + new string('x', 3000));
+            var manifest = new FirmwareManifest { identifier = "BaseBoard", version = "3.3.0.1", updater = FirmwareManifest.UPDATER_BASEBOARD, filename = "base.sim" };
+            // A manager of its own: the raw update reads the versions again when it is done.
+            var firmware = new FirmwareManager();
+            firmware.Initialize(null);
+            firmware.Install(board.Modules, "BaseBoard", Payload(".sim", image), manifest, null, false);
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(StandInBaseboard.Received, "BaseBoard.bin")));
+            Assert.Equal("3.3.0.1", firmware.GetBoard("BaseBoard").software_version);
+            firmware.Disconnect(true);
+        }
+
+        [Fact]
         public void InstallingTheVersionABoardHasIsSkipped()
         {
             var manifest = new FirmwareManifest { identifier = "HeadBoard", version = "2.0.0.4", updater = FirmwareManifest.UPDATER_PIC24, filename = "head.hex" };

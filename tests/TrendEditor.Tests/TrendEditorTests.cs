@@ -87,6 +87,36 @@ namespace TrendEditor.Tests
         }
 
         [Fact]
+        public void TrendParametersAfterTheStartDialogShowAnEnabledDialog()
+        {
+            TrendEditor editor = NewEditor(TrendsFolder());
+            var dialog = (DialogTrendSelect)Field(editor, "trendSelectDialog");
+            // As Main starts it: the dialog shown modeless over the disabled editor, then OK.
+            editor.Show();
+            dialog.DialogMode = TrendDialogMode.New;
+            dialog.Reset(true);
+            dialog.Show();
+            editor.Enabled = false;
+            Call(dialog, "okButton_Click", dialog, EventArgs.Empty);
+
+            bool enabled = false;
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                timer.Stop();
+                enabled = dialog.Enabled;
+                ((CheckBox)dialog.ParameterGroupBox.Controls[4]).Checked = true;
+                Call(dialog, "okButton_Click", dialog, EventArgs.Empty);
+            };
+            timer.Start();
+            var add = new ToolBarButtonClickEventArgs((ToolBarButton)Field(editor, "btnTb7Add"));
+            Call(editor, "toolBar1_ButtonClick", editor, add);
+            Assert.True(enabled);
+            Assert.Equal(5, editor.DisplayedTrendList.Count);
+            editor.Dispose();
+        }
+
+        [Fact]
         public void ClickAddsPointThatCanBeDraggedAndDeleted()
         {
             TrendEditor editor = StartEditor(TrendsFolder());
@@ -124,7 +154,7 @@ namespace TrendEditor.Tests
         }
 
         [Fact]
-        public void SavedTrendOpensWithTheSamePoints()
+        public void SavedInfusionTrendOpensWithTheSamePointsAndSeconds()
         {
             string folder = TrendsFolder();
             TrendEditor editor = StartEditor(folder);
@@ -132,15 +162,23 @@ namespace TrendEditor.Tests
             bp.GraphPane.CurveList[0].AddPoint(2.5, 120.0);
             bp.AlignCurves();
             string file = Path.Combine(folder, "saved.tnd");
-            File.WriteAllText(file, "saved.tnd" + Environment.NewLine + bp.Save());
+            // As SaveTrend writes an infusion trend.
+            string infusion = string.Join(Environment.NewLine, "Infusion", "true", "NormalizeTime", "30", "");
+            File.WriteAllText(file, "saved.tnd" + Environment.NewLine + infusion + bp.Save());
 
             TrendEditor reopened = NewEditor(folder);
             Call(reopened, "LoadTrend", file);
+            reopened.Show();
+            var seconds = (Control)Field(reopened, "txtInfusionSec");
+            Assert.True(reopened.Infusion);
+            Assert.True(seconds.Visible);
+            Assert.Equal("30", seconds.Text);
             TrendControl back = reopened.DisplayedTrendList[0];
             Assert.Equal("Blood pressure", back.GraphPane.Title);
             Assert.Equal(new[] { 0.0, 2.5, 10.0 }, back.GraphPane.CurveList[0].X);
             Assert.Equal(new[] { 0.0, 120.0, 0.0 }, back.GraphPane.CurveList[1].Y);
             Assert.False(back.EditEach);
+            reopened.Dispose();
         }
 
         [Fact]
@@ -155,6 +193,8 @@ namespace TrendEditor.Tests
             {
                 g.Clear(Color.White);
                 tc.DrawToPrint(g, 100, false);
+                // The next chart on the page gets the page's width.
+                Assert.Equal(new RectangleF(0, 0, 800, 400), g.VisibleClipBounds);
                 // Nothing above the offset; the curve, printed black, rises to 250 at 5 minutes,
                 // 100 pixels lower than on the screen.
                 Assert.Equal(Color.White.ToArgb(), page.GetPixel(400, 50).ToArgb());
@@ -162,6 +202,49 @@ namespace TrendEditor.Tests
                 int y = (int)tc.GraphPane.YAxis.Transform(250.0) + 100;
                 Assert.Equal(Color.Black.ToArgb(), page.GetPixel(x, y).ToArgb());
             }
+        }
+
+        [Fact]
+        public void PrintSendsEveryChartToThePrinter()
+        {
+            TrendEditor editor = StartEditor(TrendsFolder());
+            // The setup's CUPS PDF printer writes each job to ~/PDF.
+            string printouts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            var document = new TrendPrintDocument(editor);
+            document.Print();
+            Assert.Equal(editor.DisplayedTrendList.Count - 1, (int)Field(document, "pageLastControlIndex"));
+            bool written = false;
+            for (int i = 0; i < 120 && !written; i++)
+            {
+                System.Threading.Thread.Sleep(500);
+                written = Directory.Exists(printouts) &&
+                    Array.Exists(Directory.GetFiles(printouts, "*.pdf"), f => File.GetLastWriteTime(f) >= start);
+            }
+            Assert.True(written);
+        }
+
+        [Fact]
+        public void HelpStartsTheDocumentationViewer()
+        {
+            TrendEditor.ShowHelp();
+            string started = null;
+            for (int i = 0; i < 100 && started == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                foreach (string process in Directory.GetDirectories("/proc"))
+                {
+                    string commandLine;
+                    try { commandLine = File.ReadAllText(Path.Combine(process, "cmdline")).Replace('\0', ' '); }
+                    catch (IOException) { continue; }
+                    if (commandLine.Contains("DocumentationViewer.exe"))
+                    {
+                        started = commandLine;
+                        System.Diagnostics.Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill();
+                    }
+                }
+            }
+            Assert.Contains("doc=trendEditorHelp", started);
         }
 
         [Fact]
@@ -179,8 +262,8 @@ namespace TrendEditor.Tests
                 foreach (int v in new[] { 0, 1005, 3, 2, 120, 2, 0, 0 }) w.Write(v);
                 for (int i = 0; i < 3; i++)
                 {
-                    // trend id, curve id, seconds, value * 1000: heart rate and SpO2
-                    foreach (int v in new[] { 0, 0, i * 60, (70 + i) * 1000, 2, 0, i * 60, 95000 }) w.Write(v);
+                    // trend id, curve id, value * 1000, seconds: heart rate and SpO2
+                    foreach (int v in new[] { 0, 0, (70 + i) * 1000, i * 60, 2, 0, 95000, i * 60 }) w.Write(v);
                 }
                 foreach (var trend in new[] { new { Name = "Trend A", Id = 0 }, new { Name = "Trend B", Id = 2 } })
                 {
@@ -207,6 +290,10 @@ namespace TrendEditor.Tests
                 Assert.Equal(2, viewer.DisplayedTrendList.Count);
                 Assert.Equal("SpO2", viewer.DisplayedTrendList[1].GraphPane.Title);
                 Assert.Equal(2.0, viewer.DisplayedTrendList[0].GraphPane.CursorPos, 6);
+                CurveItem heartRate = viewer.DisplayedTrendList[0].GraphPane.CurveList[0];
+                // Minutes and values; a gap of a minute holds the last value until a second before.
+                Assert.Equal(new[] { 0.0, 59 / 60.0, 1.0, 119 / 60.0, 2.0 }, new ArraySegment<double>(heartRate.X, 0, 5));
+                Assert.Equal(new[] { 70.0, 70.0, 71.0, 71.0, 72.0 }, new ArraySegment<double>(heartRate.Y, 0, 5));
             }
             finally
             {

@@ -244,9 +244,10 @@ namespace TrendEditor
         }
 
         /// <summary>
-        /// Draws the grid inside the plot area and the tics, labels and title beside it.
+        /// Draws the grid inside the plot area and the tics, labels and title beside it. A
+        /// vertical axis's title is centred on the pane's height, which is more than the plot's.
         /// </summary>
-        internal void Draw(Graphics g, RectangleF axisRect, Color frameColor)
+        internal void Draw(Graphics g, RectangleF axisRect, RectangleF paneRect, Color frameColor)
         {
             if (!isVisible)
                 return;
@@ -281,12 +282,16 @@ namespace TrendEditor
             if (isVertical)
             {
                 float x = axisRect.Left - MeasureSpace(g) + titleFontSpec.Measure(g, title).Height / 2;
-                float y = axisRect.Top + axisRect.Height / 2;
-                System.Drawing.Drawing2D.GraphicsState state = g.Save();
-                g.TranslateTransform(x, y);
-                g.RotateTransform(-90);
-                titleFontSpec.Draw(g, title, 0, 0, StringAlignment.Center, StringAlignment.Center);
-                g.Restore(state);
+                float y = paneRect.Top + paneRect.Height / 2;
+                // The transform is put back by hand: libgdiplus's Save and Restore leave the clip
+                // rotated, and the page's VisibleClipBounds with it.
+                using (System.Drawing.Drawing2D.Matrix saved = g.Transform)
+                {
+                    g.TranslateTransform(x, y);
+                    g.RotateTransform(-90);
+                    titleFontSpec.Draw(g, title, 0, 0, StringAlignment.Center, StringAlignment.Center);
+                    g.Transform = saved;
+                }
             }
             else
             {

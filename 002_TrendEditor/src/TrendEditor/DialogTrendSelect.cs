@@ -70,6 +70,10 @@ namespace TrendEditor
 
             // The form will receive key events before its controls do.
             this.KeyPreview = true;
+
+            // Shown modeless at start and then hidden, this form stays open; Mono's ShowDialog
+            // disables every enabled open form, this one too, so it is enabled when it shows.
+            this.VisibleChanged += delegate { if (Visible) Enabled = true; };
         }
 
         /// <summary>

@@ -323,9 +323,9 @@ namespace TrendEditor
             using (Brush axisBrush = new SolidBrush(axisBackColor))
                 g.FillRectangle(axisBrush, axisRect);
 
-            xAxis.Draw(g, axisRect, axisFrameColor);
-            yAxis.Draw(g, axisRect, axisFrameColor);
-            y2Axis.Draw(g, axisRect, axisFrameColor);
+            xAxis.Draw(g, axisRect, paneRect, axisFrameColor);
+            yAxis.Draw(g, axisRect, paneRect, axisFrameColor);
+            y2Axis.Draw(g, axisRect, paneRect, axisFrameColor);
 
             Region clip = g.Clip;
             g.SetClip(axisRect);

@@ -7,12 +7,7 @@ namespace TrendEditor
     /// </summary>
     public enum SymbolType
     {
-        Square,
-        Diamond,
-        Triangle,
-        Circle,
-        XCross,
-        Plus
+        Square
     }
 
     /// <summary>
@@ -93,50 +88,14 @@ namespace TrendEditor
             if (!isVisible || half <= 0)
                 return;
 
-            PointF[] outline;
-            switch (type)
-            {
-                case SymbolType.Diamond:
-                    outline = new PointF[] { new PointF(x, y - half), new PointF(x + half, y), new PointF(x, y + half), new PointF(x - half, y) };
-                    break;
-                case SymbolType.Triangle:
-                    outline = new PointF[] { new PointF(x, y - half), new PointF(x + half, y + half), new PointF(x - half, y + half) };
-                    break;
-                case SymbolType.Circle:
-                case SymbolType.XCross:
-                case SymbolType.Plus:
-                    outline = null;
-                    break;
-                default:
-                    outline = new PointF[] { new PointF(x - half, y - half), new PointF(x + half, y - half), new PointF(x + half, y + half), new PointF(x - half, y + half) };
-                    break;
-            }
+            PointF[] outline = new PointF[] { new PointF(x - half, y - half), new PointF(x + half, y - half), new PointF(x + half, y + half), new PointF(x - half, y + half) };
 
             using (Pen pen = new Pen(color, (float)(penWidth * scaleFactor)))
             using (Brush brush = new SolidBrush(color))
             {
-                if (type == SymbolType.XCross)
-                {
-                    g.DrawLine(pen, x - half, y - half, x + half, y + half);
-                    g.DrawLine(pen, x - half, y + half, x + half, y - half);
-                }
-                else if (type == SymbolType.Plus)
-                {
-                    g.DrawLine(pen, x - half, y, x + half, y);
-                    g.DrawLine(pen, x, y - half, x, y + half);
-                }
-                else if (type == SymbolType.Circle)
-                {
-                    if (isFilled)
-                        g.FillEllipse(brush, x - half, y - half, half * 2, half * 2);
-                    g.DrawEllipse(pen, x - half, y - half, half * 2, half * 2);
-                }
-                else
-                {
-                    if (isFilled)
-                        g.FillPolygon(brush, outline);
-                    g.DrawPolygon(pen, outline);
-                }
+                if (isFilled)
+                    g.FillPolygon(brush, outline);
+                g.DrawPolygon(pen, outline);
             }
         }
     }

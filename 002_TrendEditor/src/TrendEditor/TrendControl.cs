@@ -357,7 +357,7 @@ namespace TrendEditor
 
 			int x = Bounds.Left;
 			int y = Bounds.Top + _yOffset;
-			int w = Convert.ToInt32(_g.VisibleClipBounds.Width);
+			int w = Convert.ToInt32(TrendPrintDocument.PrintableArea(_g).Width);
 			int h = Bounds.Height;
 
 			g.DrawToPrint(_g, x, y, w, h, printInColor);

@@ -856,7 +856,7 @@ namespace TrendEditor
 			this.chckBxInfusion.Size = new System.Drawing.Size(63, 17);
 			this.chckBxInfusion.TabIndex = 7;
 			this.chckBxInfusion.Text = "Infusion";
-			this.chckBxInfusion.CheckStateChanged += new System.EventHandler(this.chckBxInfusion_CheckStateChanged);
+			this.chckBxInfusion.CheckedChanged += new System.EventHandler(this.chckBxInfusion_CheckStateChanged);
 			// 
 			// txtInfusionSec
 			// 

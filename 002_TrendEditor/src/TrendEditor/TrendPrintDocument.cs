@@ -73,7 +73,15 @@ namespace TrendEditor
         {
             currentPageNum++;
             Graphics g = e.Graphics;
-            RectangleF visibleRect = g.VisibleClipBounds;
+            if (g.IsVisibleClipEmpty)
+            {
+                // Mono's printer Graphics: no visible area, and text placed in points whatever
+                // the page unit. Points scaled to hundredths of an inch put lines and text together.
+                g.PageUnit = GraphicsUnit.Point;
+                g.Transform = new System.Drawing.Drawing2D.Matrix(0.72F, 0, 0, 0.72F, 0, 0);
+                g.SetClip(e.PageBounds);
+            }
+            RectangleF visibleRect = PrintableArea(g);
             string text = "";
 
             System.Drawing.Font headerFont = new System.Drawing.Font("Microsoft Sans Serif", 10);
@@ -101,7 +109,7 @@ namespace TrendEditor
             double trendCountToPrint = trendToPrint.DisplayedTrendList.Count;
 
             //calculate number of trends possible to print on page
-            double trendCountPerPage = ((g.VisibleClipBounds.Height) - headerHeight) / trendHeight;
+            double trendCountPerPage = ((visibleRect.Height) - headerHeight) / trendHeight;
             // Capping at the trend count keeps the page count at one when every trend fits. With 3
             // trends and room for 4.7, the cap gives 3 per page and 1 page.
             if (trendCountPerPage > trendCountToPrint)
@@ -155,7 +163,7 @@ namespace TrendEditor
             // Subtract vertical space taken by previous pages
             if (pageFirstControlIndex > 0)
             {
-                int usefulHeight = (int)g.VisibleClipBounds.Height;
+                int usefulHeight = (int)visibleRect.Height;
                 // Shifts the page up by the full visible heights of all earlier pages.
                 vertOffset -= usefulHeight * (currentPageNum - 1);
                 
@@ -183,6 +191,15 @@ namespace TrendEditor
         #endregion
 
         #region Class Methods
+        /// <summary>
+        /// The part of the page that can be drawn on. Mono's printer Graphics reports no visible
+        /// area, so there OnPrintPage clips it to the page's bounds and the clip is taken.
+        /// </summary>
+        internal static RectangleF PrintableArea(Graphics g)
+        {
+            return g.IsVisibleClipEmpty ? g.ClipBounds : g.VisibleClipBounds;
+        }
+
         public void ShowPreview(Form ownerForm)
         {
             isPreview = true;

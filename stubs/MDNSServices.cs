@@ -18,38 +18,28 @@ namespace MDNSServices
     {
         private readonly mZalrevelDNSTypes type;
         private readonly Dictionary<string, string> records = new Dictionary<string, string>();
+        private int port;
 
         public mDNSPublisher(mZalrevelDNSTypes type, Dictionary<string, string> records, int port)
         {
             this.type = type;
             SetRecords(records);
-            Port = port;
-        }
-
-        public int Port { get; private set; }
-
-        public bool IsPublished { get; private set; }
-
-        public IDictionary<string, string> Records
-        {
-            get { return records; }
+            this.port = port;
         }
 
         public void Publish()
         {
-            IsPublished = true;
-            Console.WriteLine("mDNS: publish " + type + " on port " + Port + " (" + records.Count + " records)");
+            Console.WriteLine("mDNS: publish " + type + " on port " + port + " (" + records.Count + " records)");
         }
 
         public void UnPublish()
         {
-            IsPublished = false;
             Console.WriteLine("mDNS: unpublish " + type);
         }
 
         public void SetPort(int port)
         {
-            Port = port;
+            this.port = port;
         }
 
         public void ClearRecords()

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.Routing;
+using System.Xml.Linq;
 using Newtonsoft.Json;
 using Swashbuckle.Swagger;
 
@@ -25,12 +26,10 @@ namespace Swashbuckle.Swagger.Annotations
         {
             StatusCode = (int)statusCode;
             Description = description;
-            Type = type;
         }
 
         public int StatusCode { get; private set; }
         public string Description { get; private set; }
-        public Type Type { get; private set; }
     }
 }
 
@@ -53,6 +52,7 @@ namespace Swashbuckle.Swagger
     public class Operation
     {
         public List<string> tags;
+        public string summary;
         public string operationId;
         public List<string> consumes;
         public List<string> produces;
@@ -81,7 +81,7 @@ namespace Swashbuckle.Application
         internal string Title = "";
         internal bool Indented;
         internal bool IgnoreObsolete;
-        internal bool EnumsAsStrings;
+        internal XDocument XmlComments;
         internal readonly List<IOperationFilter> OperationFilters = new List<IOperationFilter>();
         internal Func<ApiDescription, string> GroupBy = description => description.ActionDescriptor.ControllerDescriptor.ControllerName;
 
@@ -101,16 +101,35 @@ namespace Swashbuckle.Application
             IgnoreObsolete = true;
         }
 
+        /// <summary>
+        /// Enums are described by name; this stand-in describes no schemas, so nothing changes.
+        /// </summary>
         public void DescribeAllEnumsAsStrings(bool camelCase = false)
         {
-            EnumsAsStrings = true;
         }
 
         /// <summary>
-        /// The XML documentation of the controllers; this stand-in does not read it.
+        /// The compiler's XML documentation, from which each action's summary is taken; without
+        /// the file the operations have none.
         /// </summary>
         public void IncludeXmlComments(string xmlCommentsPath)
         {
+            if (System.IO.File.Exists(xmlCommentsPath))
+                XmlComments = XDocument.Load(xmlCommentsPath);
+        }
+
+        /// <summary>
+        /// The summary of the action's method ("M:Type.Method(...)"), or null.
+        /// </summary>
+        internal string Summary(ApiDescription description)
+        {
+            if (XmlComments == null)
+                return null;
+            string member = "M:" + description.ActionDescriptor.ControllerDescriptor.ControllerType.FullName + "." + description.ActionDescriptor.ActionName;
+            XElement summary = XmlComments.Descendants("member")
+                .Where(m => (string)m.Attribute("name") == member || ((string)m.Attribute("name")).StartsWith(member + "("))
+                .Select(m => m.Element("summary")).FirstOrDefault(e => e != null);
+            return summary == null ? null : string.Join(" ", summary.Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
         }
 
         public void OperationFilter<T>() where T : IOperationFilter, new()
@@ -186,13 +205,14 @@ namespace Swashbuckle.Application
                 var operation = new Operation
                 {
                     tags = new List<string> { docs.GroupBy(description) },
+                    summary = docs.Summary(description),
                     operationId = description.ActionDescriptor.ControllerDescriptor.ControllerName + "_" + description.ActionDescriptor.ActionName,
                     consumes = new List<string>(),
                     produces = new List<string> { "application/json" },
                     parameters = description.ParameterDescriptions.Select(p => new Parameter
                     {
                         name = p.Name,
-                        @in = p.Source == ApiParameterSource.FromUri ? (description.RelativePath.Contains("{" + p.Name + "}") ? "path" : "query") : "body",
+                        @in = p.Source == ApiParameterSource.FromUri ? (description.Route.RouteTemplate.Contains("{" + p.Name + "}") ? "path" : "query") : "body",
                         description = p.Documentation,
                         required = p.ParameterDescriptor == null || !p.ParameterDescriptor.IsOptional,
                         type = p.ParameterDescriptor == null ? null : p.ParameterDescriptor.ParameterType.Name

@@ -9,12 +9,8 @@ namespace WUApiLib
 {
     public enum OperationResultCode
     {
-        orcNotStarted,
-        orcInProgress,
         orcSucceeded,
-        orcSucceededWithErrors,
-        orcFailed,
-        orcAborted
+        orcFailed
     }
 
     public interface IUpdateIdentity

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -132,20 +133,30 @@ namespace LLEAPSimulatorUpdateService.Tests
         [Fact]
         public void InstallSettingsAreTaken()
         {
-            Send(HttpMethod.Post, "api/install/setinternetproxy?ipOrClient=127.0.0.1&port=3128", HttpStatusCode.OK);
-            Assert.Equal("127.0.0.1", Controllers.InstallController.ProxyIP ?? "127.0.0.1");
-            Send(HttpMethod.Post, "api/install/enableservicemodeupdates?executeWinUpdate=false", HttpStatusCode.OK);
+            // "client" stands for the caller's address, which the service logs.
+            Send(HttpMethod.Post, "api/install/setinternetproxy?ipOrClient=client&port=3128", HttpStatusCode.OK);
+            string[] log = JArray.Parse(Send(HttpMethod.Get, "api/status/log", HttpStatusCode.OK)).ToObject<string[]>();
+            int request = Array.FindIndex(log, line => line.Contains("SetInstallationInternetProxy : client : 3128"));
+            Assert.Contains(log.Take(request), line => line.Contains("Converted client to ip 127.0.0.1"));
+            Send(HttpMethod.Post, "api/install/setinternetproxy?ipOrClient=&port=0", HttpStatusCode.OK);
+
             File.WriteAllText(FolderManager.GetInstallationSchedulePath(), "{}");
             Send(HttpMethod.Delete, "api/install/clearschedule", HttpStatusCode.OK);
             Assert.False(File.Exists(FolderManager.GetInstallationSchedulePath()));
         }
 
         [Fact]
-        public void SwaggerDescribesTheApi()
+        public void SwaggerDescribesUploadsAsFiles()
         {
-            JObject docs = JObject.Parse(Send(HttpMethod.Get, "swagger/docs/v1", HttpStatusCode.OK));
-            Assert.NotNull(docs["paths"]["/api/status"]["get"]);
-            Assert.NotNull(docs["paths"]["/api/install/clearschedule"]["delete"]);
+            JToken paths = JObject.Parse(Send(HttpMethod.Get, "swagger/docs/v1", HttpStatusCode.OK))["paths"];
+            foreach (var upload in new[] { new { Path = "manifest", Name = "manifestFile", Type = "application/form-data" },
+                new { Path = "payload", Name = "payloadFile", Type = "application/octet-stream" } })
+            {
+                JToken operation = paths["/api/upload/{idpackage}/" + upload.Path]["post"];
+                JToken file = operation["parameters"].Last;
+                Assert.Equal(upload.Name + " formData file", file["name"] + " " + file["in"] + " " + file["type"]);
+                Assert.Contains(upload.Type, operation["consumes"].ToObject<string[]>());
+            }
         }
     
         private static string Md5(string text)
@@ -163,10 +174,14 @@ namespace LLEAPSimulatorUpdateService.Tests
             JObject module = JObject.Parse(Send(HttpMethod.Post, "api/upload/ValveBoard/payload", HttpStatusCode.OK, hex));
             Assert.Equal("", (string)module["action_error"]);
             Assert.Equal("1.2.0.0", (string)JObject.Parse(Send(HttpMethod.Get, "api/status/module/ValveBoard", HttpStatusCode.OK))["firmware_manifest"]["version"]);
-            Assert.True(File.Exists(Path.Combine(FolderManager.GetModuleDownloadArea("ValveBoard"), "ValveBoard.firmware.hex")));
+            string firmware = Path.Combine(FolderManager.GetModuleDownloadArea("ValveBoard"), "ValveBoard.firmware.hex");
+            Assert.True(File.Exists(firmware));
 
+            // A newer manifest whose payload fails leaves no firmware to install under its version.
+            Send(HttpMethod.Post, "api/upload/ValveBoard/manifest", HttpStatusCode.OK, manifest.Replace("1.2.0.0", "1.3.0.0"));
             module = JObject.Parse(Send(HttpMethod.Post, "api/upload/ValveBoard/payload", HttpStatusCode.BadRequest, hex + "corrupted"));
             Assert.Equal("Upload verification failed", (string)module["action_error"]);
+            Assert.False(File.Exists(firmware));
         }
 
         [Fact]

@@ -46,12 +46,12 @@ namespace LLEAPSimulatorUpdateService
 
         public ServicingStatus ServicingStatus { get; } = new ServicingStatus();
 
-        public bool IsInstalling
+        private bool IsInstalling
         {
             get { return _worker != null && _worker.IsAlive; }
         }
 
-        public bool IsReserved
+        private bool IsReserved
         {
             get { return DateTime.Now < _reservedUntil; }
         }
@@ -127,8 +127,9 @@ namespace LLEAPSimulatorUpdateService
         }
 
         /// <summary>
-        /// Resumes a saved schedule; the callback gets the result when it ends, or at once when
-        /// there is nothing to continue.
+        /// Resumes a saved schedule in the background; the callback gets the result when it
+        /// ends, or at once when there is nothing to continue. Each step keeps the forced flag it
+        /// was saved with; forceUpdate and inBackground are not read.
         /// </summary>
         public void ContinueInstallation(Action<InstallationStatusResult> callback, bool forceUpdate, bool inBackground)
         {
@@ -140,7 +141,7 @@ namespace LLEAPSimulatorUpdateService
                 return;
             }
             Log.Info("Continuing installation of " + string.Join(", ", schedule.scheduled.Select(s => s.idmodule)));
-            Run(schedule, forceUpdate, callback, inBackground);
+            Run(schedule, callback);
         }
         #endregion
 
@@ -149,7 +150,7 @@ namespace LLEAPSimulatorUpdateService
         /// Schedules and starts the installation of the given modules, or of everything that may
         /// be installed when none are given.
         /// </summary>
-        public void StartInstall(IEnumerable<string> idmodules, bool forceUpdate = false)
+        public void StartInstall(IEnumerable<string> idmodules)
         {
             lock (_lock)
             {
@@ -167,7 +168,7 @@ namespace LLEAPSimulatorUpdateService
                 {
                     schedule.AddLLEAP(_firmwareManager, _moduleStatusManager);
                     schedule.AddNonLLEAP(_firmwareManager, _moduleStatusManager);
-                    schedule.AddFirmware(_firmwareManager, _moduleStatusManager, forceUpdate);
+                    schedule.AddFirmware(_firmwareManager, _moduleStatusManager);
                 }
                 else
                 {
@@ -178,20 +179,18 @@ namespace LLEAPSimulatorUpdateService
                             continue;
                         if (!string.IsNullOrEmpty(status.action_in_progress))
                             throw new ModuleAlreadyPerfomingActionException(idmodule, status.action_in_progress);
-                        InstallationSchedule.AddIfAvailable(_firmwareManager, _moduleStatusManager, schedule.scheduled, status, forceUpdate);
+                        InstallationSchedule.AddIfAvailable(_firmwareManager, _moduleStatusManager, schedule.scheduled, status);
                     }
                 }
                 if (schedule.scheduled.Count == 0)
                     throw new NoUpdatesAvailableToInstallException();
 
-                foreach (var step in schedule.scheduled)
-                    step.forced = forceUpdate;
                 schedule.Save();
-                Run(schedule, forceUpdate, null, true);
+                Run(schedule, null);
             }
         }
 
-        private void Run(InstallationSchedule schedule, bool forceUpdate, Action<InstallationStatusResult> callback, bool inBackground)
+        private void Run(InstallationSchedule schedule, Action<InstallationStatusResult> callback)
         {
             _abort = false;
             _moduleStatusManager.InitializeSchedule(schedule);
@@ -201,11 +200,6 @@ namespace LLEAPSimulatorUpdateService
                 if (callback != null)
                     callback(result);
             };
-            if (!inBackground)
-            {
-                work();
-                return;
-            }
             _worker = new Thread(work) { IsBackground = true, Name = "Installation" };
             _worker.Start();
         }

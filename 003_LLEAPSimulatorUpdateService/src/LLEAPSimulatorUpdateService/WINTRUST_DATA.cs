@@ -28,8 +28,8 @@ namespace LLEAPSimulatorUpdateService
         private const UInt32 WTD_CHOICE_FILE = 1;
 
         /// <summary>
-        /// The file info is copied to unmanaged memory that the structure points at; it is not
-        /// freed, as the verification that uses it runs once in the process's life of the file.
+        /// The file info is copied to unmanaged memory that the structure points at. Nothing frees
+        /// it, so every verification, one for each software payload, leaves that small block.
         /// </summary>
         public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
         {
@@ -50,26 +50,23 @@ namespace LLEAPSimulatorUpdateService
     }
 
     /// <summary>
-    /// How an UnmanagedPointer's memory was allocated, and so how it is freed.
+    /// How an UnmanagedPointer's memory was allocated: with AllocHGlobal, the only way used.
     /// </summary>
     internal enum AllocMethod
     {
-        HGlobal,
-        CoTaskMem
+        HGlobal
     }
 
     /// <summary>
-    /// Unmanaged memory that is freed when disposed.
+    /// Unmanaged memory from AllocHGlobal that is freed when disposed.
     /// </summary>
     internal sealed class UnmanagedPointer : IDisposable
     {
         private IntPtr pointer;
-        private readonly AllocMethod method;
 
         public UnmanagedPointer(IntPtr pointer, AllocMethod method)
         {
             this.pointer = pointer;
-            this.method = method;
         }
 
         public static explicit operator IntPtr(UnmanagedPointer unmanagedPointer)
@@ -81,10 +78,7 @@ namespace LLEAPSimulatorUpdateService
         {
             if (pointer == IntPtr.Zero)
                 return;
-            if (method == AllocMethod.HGlobal)
-                Marshal.FreeHGlobal(pointer);
-            else
-                Marshal.FreeCoTaskMem(pointer);
+            Marshal.FreeHGlobal(pointer);
             pointer = IntPtr.Zero;
         }
     }

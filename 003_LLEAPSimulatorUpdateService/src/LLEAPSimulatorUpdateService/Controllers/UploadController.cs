@@ -61,6 +61,9 @@ namespace LLEAPSimulatorUpdateService.Controllers
                     string target = FolderManager.GetFirmwareManifestFilePath(idpackage);
                     Receive(this.Request, target, false);
                     var manifest = FirmwareManifest.CreateFromFile(target);
+                    // The firmware installed from is the payload verified against this manifest:
+                    // an earlier one goes, so a rejected upload leaves nothing to install.
+                    File.Delete(FolderManager.GetFirmwarePayloadPath(idpackage, manifest));
                     ServiceImplementation.ModuleStatusManager.UpdateStatus(idpackage, (status) => { status.firmware_manifest = manifest; status.action_error = ""; status.action_executed = false; });
                 }
                 else

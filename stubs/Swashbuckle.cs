@@ -102,7 +102,7 @@ namespace Swashbuckle.Application
         }
 
         /// <summary>
-        /// Enums are described by name; this stand-in describes no schemas, so nothing changes.
+        /// This stand-in describes no schemas, so it has no enums to describe by name.
         /// </summary>
         public void DescribeAllEnumsAsStrings(bool camelCase = false)
         {

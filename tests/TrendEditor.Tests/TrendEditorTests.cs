@@ -97,21 +97,25 @@ namespace TrendEditor.Tests
             dialog.Reset(true);
             dialog.Show();
             editor.Enabled = false;
+            var open = (Button)Field(dialog, "openButton");
+            var cancel = (Button)Field(dialog, "cancelButton");
+            Assert.True(open.Visible && !cancel.Visible);
             Call(dialog, "okButton_Click", dialog, EventArgs.Empty);
 
-            bool enabled = false;
+            bool enabled = false, selectButtons = false;
             var timer = new Timer { Interval = 200 };
             timer.Tick += delegate
             {
                 timer.Stop();
                 enabled = dialog.Enabled;
+                selectButtons = cancel.Visible && !open.Visible;
                 ((CheckBox)dialog.ParameterGroupBox.Controls[4]).Checked = true;
                 Call(dialog, "okButton_Click", dialog, EventArgs.Empty);
             };
             timer.Start();
             var add = new ToolBarButtonClickEventArgs((ToolBarButton)Field(editor, "btnTb7Add"));
             Call(editor, "toolBar1_ButtonClick", editor, add);
-            Assert.True(enabled);
+            Assert.True(enabled && selectButtons);
             Assert.Equal(5, editor.DisplayedTrendList.Count);
             editor.Dispose();
         }

@@ -73,7 +73,8 @@ namespace TrendEditor
 
             // Shown modeless at start and then hidden, this form stays open; Mono's ShowDialog
             // disables every enabled open form, this one too, so it is enabled when it shows.
-            this.VisibleChanged += delegate { if (Visible) Enabled = true; };
+            // Mono raises no Activated for it, so the title and buttons follow DialogMode here too.
+            this.VisibleChanged += delegate { if (Visible) { Enabled = true; DialogTrendSelect_Activated(this, EventArgs.Empty); } };
         }
 
         /// <summary>

@@ -308,11 +308,6 @@ namespace TrendEditor
         #region Drawing
         public void Draw(Graphics g)
         {
-            Draw(g, symbolScale);
-        }
-
-        private void Draw(Graphics g, double scaleFactor)
-        {
             Layout(g);
 
             using (Brush paneBrush = new SolidBrush(paneBackColor))
@@ -329,7 +324,7 @@ namespace TrendEditor
 
             Region clip = g.Clip;
             g.SetClip(axisRect);
-            curveList.Draw(g, this, scaleFactor);
+            curveList.Draw(g, this, symbolScale);
             DrawCursor(g, cursorPos, Color.Yellow, DashStyle.Solid);
             if (isShowJumpCursor)
                 DrawCursor(g, jumpCursorPos, Color.Orange, DashStyle.Dash);
@@ -370,7 +365,7 @@ namespace TrendEditor
                     curve.SymbolSelected.Color = Color.Black;
                 }
             }
-            Draw(g, symbolScale);
+            Draw(g);
         }
         #endregion
     }

@@ -24,16 +24,17 @@ namespace LLEAPSimulatorUpdateService
                 return;
             }
 
+            bool onMono = Type.GetType("Mono.Runtime") != null;
             using (var service = new ServiceImplementation())
             {
-                if (!Environment.UserInteractive && Type.GetType("Mono.Runtime") == null)
+                if (!Environment.UserInteractive && !onMono)
                 {
                     ServiceBase.Run(new WindowsServiceHarness(service));
                     return;
                 }
 
                 var stop = new ManualResetEvent(false);
-                if (Type.GetType("Mono.Runtime") != null)
+                if (onMono)
                     StopOnSignal(stop);
                 else
                     Console.CancelKeyPress += (sender, e) =>

@@ -44,6 +44,8 @@ namespace LLEAPSimulatorUpdateService.App_Start
             Log.Info("FileHandler.Receive to " + target);
             string targetFolder = Path.GetDirectoryName(target);
             if (!Directory.Exists(targetFolder)) { Directory.CreateDirectory(targetFolder); }
+            // The body is sought below, which the self-host only allows once it is buffered.
+            request.Content.LoadIntoBufferAsync().Wait();
             Stream st = request.Content.ReadAsStreamAsync().Result;
             int iOffset = 0;
             long lSize = st.Length;

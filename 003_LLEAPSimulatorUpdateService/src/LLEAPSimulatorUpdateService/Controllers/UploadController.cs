@@ -54,8 +54,6 @@ namespace LLEAPSimulatorUpdateService.Controllers
 
             try
             {
-                // FileHandler seeks in the body, which the self-host only allows once buffered.
-                this.Request.Content.LoadIntoBufferAsync().Wait();
                 if (InstallationManager.IsFirmware(idpackage))
                 {
                     string target = FolderManager.GetFirmwareManifestFilePath(idpackage);
@@ -117,7 +115,6 @@ namespace LLEAPSimulatorUpdateService.Controllers
             string error = "";
             try
             {
-                this.Request.Content.LoadIntoBufferAsync().Wait();
                 Receive(this.Request, payload, true);
                 if (!modules.VerifyPayload(idpackage, manifest))
                 {

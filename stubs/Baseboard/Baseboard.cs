@@ -113,7 +113,7 @@ namespace Baseboard
                             if (image.Length == size)
                             {
                                 lock (Boards)
-                                    Received(Boards.First(b => b.Name == "BaseBoard"), image.ToArray());
+                                    Received(Boards.First(b => b.Name == "BaseBoard"), image.ToArray(), "BaseBoard.bin");
                                 image = null;
                                 send("DONE");
                             }
@@ -137,15 +137,17 @@ namespace Baseboard
         }
 
         /// <summary>
-        /// Keeps an image a board received, and takes the version it holds.
+        /// Keeps an image a board received, as name in ReceivedFolder, and takes the version it holds.
         /// </summary>
-        static void Received(Board board, byte[] image)
+        static void Received(Board board, byte[] image, string name)
         {
-            File.WriteAllBytes(Path.Combine(receivedFolder, board.Name + ".bin"), image);
+            string path = Path.Combine(receivedFolder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, image);
             Match version = Regex.Match(Encoding.ASCII.GetString(image), @"VERSION=(\d+\.\d+\.\d+\.\d+)");
             if (version.Success)
                 board.Software = Version.Parse(version.Groups[1].Value);
-            Console.WriteLine(board.Name + ": received " + image.Length + " bytes, now version " + board.Software);
+            Console.WriteLine(board.Name + ": received " + name + ", " + image.Length + " bytes, now version " + board.Software);
         }
 
         static string transferName;
@@ -178,15 +180,7 @@ namespace Baseboard
                     ushort crc = new ManikinUpdateClient.CalculateCRC().CalcCRC(file);
                     accepted = transfer != null && data.Length == 2 && crc == ((data[0] << 8) | data[1]);
                     if (accepted)
-                    {
-                        string path = Path.Combine(receivedFolder, "BaseBoardFFS", transferName);
-                        Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        File.WriteAllBytes(path, file);
-                        Console.WriteLine("BaseBoardFFS: received " + transferName + ", " + file.Length + " bytes");
-                        Match version = Regex.Match(Encoding.ASCII.GetString(file), @"VERSION=(\d+\.\d+\.\d+\.\d+)");
-                        if (version.Success)
-                            Boards.First(b => b.Name == "BaseBoardFFS").Software = Version.Parse(version.Groups[1].Value);
-                    }
+                        Received(Boards.First(b => b.Name == "BaseBoardFFS"), file, Path.Combine("BaseBoardFFS", transferName));
                     transfer = null;
                     break;
                 default:
@@ -324,7 +318,7 @@ namespace Baseboard
                     return reply("BOOT_RESP", new byte[] { (byte)(board.Received != null && board.Received.Length > 0 ? 1 : 0) });
                 case "EXIT_BOOT":
                     if (board.Received != null && board.Received.Length > 0)
-                        Received(board, board.Received.ToArray());
+                        Received(board, board.Received.ToArray(), board.Name + ".bin");
                     board.Received = null;
                     return reply("BOOT_RESP", new byte[] { 1 });
             }

@@ -441,8 +441,25 @@ namespace LLEAPSimulatorUpdateService
             {
                 UpdateService.Log.Info("Start server");
 
-                _server = new HttpSelfHostServer(config);
-                _server.OpenAsync().Wait();
+                // Under Mono the HTTP channel listener's first accept can end before its caller
+                // reads the accept's result, so the open faults with a NullReferenceException
+                // (seen on one core or a busy machine). Such a server is closed and a new one
+                // opened, a few times at most.
+                for (int attempt = 1; ; attempt++)
+                {
+                    _server = new HttpSelfHostServer(config);
+                    try
+                    {
+                        _server.OpenAsync().Wait();
+                        break;
+                    }
+                    catch (AggregateException e) when (e.InnerException is NullReferenceException && attempt < 5)
+                    {
+                        UpdateService.Log.Error(e, "Error opening http server, reopening it");
+                        _server.CloseAsync().Wait();
+                        _server.Dispose();
+                    }
+                }
             }
 
             // BONJOUR //

@@ -170,15 +170,15 @@ namespace LeaningForceDataExcelWriter
 
         static void DoExcelWrite(String nameOfTextFileWithPath, List<measurementPoint> points, List<compressionInfo> compressions, String firstValueTime)
         {
-            // The workbook goes next to the session summary with every ".txt" in the path
-            // replaced, not just the extension. An existing workbook is deleted first so EPPlus
-            // creates a new package instead of opening the old one and failing on duplicate sheet
-            // names.
-            FileInfo excelFile = new FileInfo(nameOfTextFileWithPath.Replace(".txt", ".xlsx"));
+            // The workbook goes next to the session summary, with the summary's extension
+            // replaced by ".xlsx" (or added), so it is never the summary itself. An existing
+            // workbook is deleted first so EPPlus creates a new package instead of opening the old
+            // one and failing on duplicate sheet names.
+            FileInfo excelFile = new FileInfo(Path.ChangeExtension(nameOfTextFileWithPath, ".xlsx"));
             if (excelFile.Exists)
             {
                 excelFile.Delete();
-                excelFile = new FileInfo(nameOfTextFileWithPath.Replace(".txt", ".xlsx"));
+                excelFile = new FileInfo(Path.ChangeExtension(nameOfTextFileWithPath, ".xlsx"));
             }
 
             using (ExcelPackage excelPackage = new ExcelPackage(excelFile))

@@ -54,6 +54,17 @@ namespace LeaningForceDataExcelWriter.Tests
         }
 
         [Fact]
+        public void SummaryWithoutTxtIsKeptAndTheWorkbookGoesBesideIt()
+        {
+            string summary = MakeInputs(out string points, out string compressions);
+            string session = Path.ChangeExtension(summary, null);
+            File.Move(summary, session);
+            main.Invoke(null, new object[] { new[] { points, compressions, session } });
+            Assert.True(File.Exists(session));
+            Assert.True(File.Exists(session + ".xlsx"));
+        }
+
+        [Fact]
         public void MissingInputWritesNothing()
         {
             string summary = MakeInputs(out string points, out string compressions);

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using LLEAPSimulatorUpdateService.Firmware;
@@ -59,22 +62,25 @@ namespace LLEAPSimulatorUpdateService.Tests
             return path;
         }
 
+        private static string Record(int type, int address, byte[] data)
+        {
+            var record = new byte[4 + data.Length];
+            record[0] = (byte)data.Length;
+            record[1] = (byte)(address >> 8);
+            record[2] = (byte)address;
+            record[3] = (byte)type;
+            data.CopyTo(record, 4);
+            int sum = 0;
+            foreach (byte b in record) sum += b;
+            return ":" + BitConverter.ToString(record).Replace("-", "") + ((-sum) & 0xFF).ToString("X2") + "\n";
+        }
+
         private static string IntelHex(string text)
         {
             byte[] data = Encoding.ASCII.GetBytes(text);
-            var hex = new StringBuilder(":020000040800F2\n");
+            var hex = new StringBuilder(Record(4, 0, new byte[] { 0x08, 0x00 }));
             for (int offset = 0; offset < data.Length; offset += 16)
-            {
-                int length = Math.Min(16, data.Length - offset);
-                var record = new byte[4 + length];
-                record[0] = (byte)length;
-                record[1] = (byte)(offset >> 8);
-                record[2] = (byte)offset;
-                Array.Copy(data, offset, record, 4, length);
-                int sum = 0;
-                foreach (byte b in record) sum += b;
-                hex.Append(":" + BitConverter.ToString(record).Replace("-", "") + ((-sum) & 0xFF).ToString("X2") + "\n");
-            }
+                hex.Append(Record(0, offset, data.Skip(offset).Take(16).ToArray()));
             return hex.Append(":00000001FF\n").ToString();
         }
 
@@ -102,6 +108,8 @@ namespace LLEAPSimulatorUpdateService.Tests
             reread.Initialize(null);
             Assert.Equal("1.1.0.0", reread.GetBoard("SpO2LeftArm").software_version);
             reread.Disconnect(true);
+            // Its finalizer would disconnect the shared client in the middle of a later test.
+            GC.SuppressFinalize(reread);
         }
 
         [Fact]
@@ -130,6 +138,61 @@ namespace LLEAPSimulatorUpdateService.Tests
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(StandInBaseboard.Received, "BaseBoard.bin")));
             Assert.Equal("3.3.0.1", firmware.GetBoard("BaseBoard").software_version);
             firmware.Disconnect(true);
+            GC.SuppressFinalize(firmware);
+        }
+
+        [Fact]
+        public void Pic24RowsTakeTheConfigurationAreaLineByLine()
+        {
+            // A row from 0x2AEF0: its first line is program memory, the next one lies past it.
+            string hex = Record(4, 0, new byte[] { 0x00, 0x02 }) + Record(0, 0xAEF0, Enumerable.Repeat((byte)0x11, 16).ToArray())
+                + Record(0, 0xAF00, Enumerable.Repeat((byte)0x22, 16).ToArray()) + ":00000001FF\n";
+            byte[] row = (byte[])new ManikinUpdateClient.iHexConv(Payload(".hex", Encoding.ASCII.GetBytes(hex))).makePIC24Hrows()[0];
+            Assert.Equal(0x11, row[4]);
+            Assert.Equal(0xFF, row[20]);
+        }
+
+        private static byte[] Frame(UpdateService.DataPacket packet)
+        {
+            byte[] serialized = packet.SerializePacket();
+            int total = serialized.Length + 4;
+            return new[] { (byte)(total >> 8), (byte)total }.Concat(serialized).Concat(new[] { (byte)(total >> 8), (byte)total }).ToArray();
+        }
+
+        [Fact]
+        public void PacketsThatTheNetworkJoinsOrSplitsAreAllRead()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var client = UpdateService.BaseboardClient.Instance;
+            client.Disconnect();
+            Assert.True(client.MakeConnection(IPAddress.Loopback, ((IPEndPoint)peer.LocalEndpoint).Port));
+            using (TcpClient socket = peer.AcceptTcpClient())
+            {
+                NetworkStream stream = socket.GetStream();
+                Action<byte[]> send = bytes => { stream.Write(bytes, 0, bytes.Length); Thread.Sleep(200); };
+                byte[] serial = Frame(new UpdateService.DataPacket(1, 0, 6, 21, Encoding.ASCII.GetBytes("SM3G")));
+                byte[] accepted = Frame(new UpdateService.DataPacket(1, 0, 23, 4, new byte[] { 1 }));
+
+                // Two packets in one read, taken one at a time.
+                send(serial.Concat(accepted).ToArray());
+                UpdateService.DataPacket packet = null;
+                client.ReadFromStream(1000, ref packet);
+                Assert.Equal(21, packet.getMsgId);
+                client.ReadFromStream(1000, ref packet);
+                Assert.Equal(4, packet.getMsgId);
+
+                // One packet in two reads.
+                var packets = new System.Collections.Generic.List<UpdateService.DataPacket>();
+                send(serial.Take(5).ToArray());
+                client.ReadMultipleFromStream(1000, ref packets);
+                Assert.Empty(packets);
+                send(serial.Skip(5).ToArray());
+                client.ReadMultipleFromStream(1000, ref packets);
+                Assert.Equal("SM3G", Encoding.ASCII.GetString(packets.Single().getData));
+            }
+            client.Disconnect();
+            peer.Stop();
         }
 
         [Fact]

@@ -149,8 +149,8 @@ namespace LLEAPSimulatorUpdateService.Tests
         public void SwaggerDescribesUploadsAsFiles()
         {
             JToken paths = JObject.Parse(Send(HttpMethod.Get, "swagger/docs/v1", HttpStatusCode.OK))["paths"];
-            foreach (var upload in new[] { new { Path = "manifest", Name = "manifestFile", Type = "application/form-data" },
-                new { Path = "payload", Name = "payloadFile", Type = "application/octet-stream" } })
+            foreach (var upload in new[] { new { Path = "manifest", Name = "manifestFile", Type = "multipart/form-data" },
+                new { Path = "payload", Name = "payloadFile", Type = "multipart/form-data" } })
             {
                 JToken operation = paths["/api/upload/{idpackage}/" + upload.Path]["post"];
                 JToken file = operation["parameters"].Last;
@@ -200,6 +200,29 @@ namespace LLEAPSimulatorUpdateService.Tests
             Assert.Equal("SimTool", (string)result["executed"][0]["idmodule"]);
             Assert.Equal("Upload verification failed", (string)result["executed"][0]["error"]);
             Assert.Equal("null", Send(HttpMethod.Get, "api/status/schedule", HttpStatusCode.OK));
+        }
+
+        [Fact]
+        public void InstallOfAllSchedulesAPackageThatSortsAfterOneItMayNotInstall()
+        {
+            // An installed application with no update, then an uploaded package.
+            var modules = new ModuleStatusManager();
+            modules.UpdateStatus("AppA", status => status.version = "1.0");
+            modules.UpdateStatus("SimTool", status => status.package_manifest = new Models.InstallationPackageManifest { idpackage = "SimTool", version = "1.0.0" });
+            var schedule = new InstallationSchedule();
+            schedule.AddNonLLEAP(ServiceImplementation.FirmwareManager, modules);
+            Assert.Equal("SimTool", schedule.scheduled.Single().idmodule);
+        }
+
+        [Fact]
+        public void StartTakesFirmwareWithoutManifestInAFolderThatNamesNoBoard()
+        {
+            string folder = FolderManager.GetModuleDownloadArea("OldNode");
+            File.WriteAllText(Path.Combine(folder, "OldNode.firmware.hex"), ":00000001FF\n");
+            var modules = new ModuleStatusManager();
+            modules.Initialize(ServiceImplementation.FirmwareManager);
+            Directory.Delete(folder, true);
+            Assert.Equal("STM32Gen2HexParser", modules.GetStatus("OldNode").firmware_manifest.updater);
         }
 
         [Fact]

@@ -146,7 +146,7 @@ namespace LLEAPSimulatorUpdateService
         /// <returns>The path to the manifest file.</returns>
         public static string GetManifestFilePath(string idpackage)
         {
-            return System.IO.Path.Combine(GetModuleDownloadArea(idpackage), idpackage + ".manifest.json");
+            return System.IO.Path.Combine(GetModuleDownloadArea(idpackage), idpackage.Replace("\\", "_").Replace("/", "_") + ".manifest.json");
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace LLEAPSimulatorUpdateService
                     break;
             }
 
-            return System.IO.Path.Combine(GetModuleDownloadArea(idpackage), idpackage + ".payload" + ext);
+            return System.IO.Path.Combine(GetModuleDownloadArea(idpackage), idpackage.Replace("\\", "_").Replace("/", "_") + ".payload" + ext);
         }
 
         /// <summary>

@@ -116,12 +116,11 @@ namespace LLEAPSimulatorUpdateService
                 if (IsInList(module.idmodule))
                     continue;
 
-                // The loop stops after the first candidate even when MayInstall rejects it. A
-                // rejected module that is not listed will therefore block the modules that sort
-                // after it on every call.
+                // A module that MayInstall rejects is passed over for the next one.
                 AddIfAvailable(fwManager, moduleStatusManager, this.scheduled, module);
                 // only add 1
-                break;
+                if (IsInList(module.idmodule))
+                    break;
             }
         }
         public void AddFirmware(FirmwareManager fwManager, ModuleStatusManager moduleStatusManager, bool forceUpdate = false)

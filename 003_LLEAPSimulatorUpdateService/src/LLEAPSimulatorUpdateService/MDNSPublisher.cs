@@ -33,13 +33,12 @@ namespace LLEAPSimulatorUpdateService
                 return;
 
             // Publishing happens once, and later changes go through RefreshLocalService. The null
-            // check sits outside the lock, so two callers running at the same time could both pass
-            // it.
-            if (this.publisher != null)
-                return;
-
+            // check sits inside the lock, so of two callers at the same time only one publishes.
             lock (lockObj)
             {
+                if (this.publisher != null)
+                    return;
+
                 // When no port is given, port 80 is advertised.
                 this.publisher = new mDNSPublisher(this.serviceType, this.Records, port == null ? 80 : port.Value);
                 this.publisher.Publish();
@@ -85,10 +84,8 @@ namespace LLEAPSimulatorUpdateService
                 {
                     publisher.ClearRecords();
                     publisher.SetRecords(currentRecords);
-                    // Stores a reference to the dictionary, not a copy. If the caller changes
-                    // Records in place, the comparison sees the same object and skips the refresh.
-                    // Assigning a new dictionary does trigger it.
-                    lastPublishedRecords = currentRecords;
+                    // Stores a copy, so records the caller changes in place count as a change.
+                    lastPublishedRecords = new Dictionary<string, string>(currentRecords);
                 }
             }
         }

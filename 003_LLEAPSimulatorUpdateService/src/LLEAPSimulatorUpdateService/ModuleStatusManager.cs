@@ -181,11 +181,12 @@ namespace LLEAPSimulatorUpdateService
                         // Legacy patch?
                         Log.Error("Unable to find manifest for firmware " + file);
 
-                        var board = firmwareManager.GetBoard(idmodule);
+                        // A folder that names no board has no board here.
+                        var board = firmwareManager.FirmwareBoards.FirstOrDefault(b => b.id.ToString() == idmodule);
 
-                        // Any generation other than Gen1 or Gen2 keeps the first default.
+                        // Any generation other than Gen1 or Gen2, or no board, keeps the first default.
                         var updater = "STM32Gen2HexParser";
-                        switch (board.gen)
+                        switch (board?.gen)
                         {
                             case FirmwareDefines.FirmwareBoardGeneration.Gen1: updater = "PIC24HexParser"; break;
                             case FirmwareDefines.FirmwareBoardGeneration.Gen2: updater = "STM32Gen1HexParser"; break;

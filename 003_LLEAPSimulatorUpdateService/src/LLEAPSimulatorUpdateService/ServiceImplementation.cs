@@ -103,9 +103,7 @@ namespace LLEAPSimulatorUpdateService
                     {
                         output += process.StandardOutput.ReadLine();
                     }
-                    // ExitCode is read without WaitForExit. It is only valid once the process has
-                    // ended, and otherwise it throws. Any such exception is caught below and
-                    // logged as a certificate error.
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         UpdateService.Log.Info("Error:  " + output);
@@ -190,8 +188,9 @@ namespace LLEAPSimulatorUpdateService
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                UpdateService.Log.Error(e, "Error performing first install");
             }
 
             // PREVIOUS SOM VERSIONS //
@@ -230,7 +229,7 @@ namespace LLEAPSimulatorUpdateService
                 try
                 {
                     //are we coming back from recovery disc?
-                    RegistryKey registryEntry = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Zalrevel Medical\\SimMan3G");
+                    using RegistryKey registryEntry = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Zalrevel Medical\\SimMan3G");
                     if (registryEntry != null)
                     {
                         string[] registryValues = registryEntry.GetValueNames();
@@ -528,9 +527,7 @@ namespace LLEAPSimulatorUpdateService
                                     {
                                         if (UII.Address.AddressFamily == AddressFamily.InterNetwork)
                                         {
-                                            // The UnicastIPAddressInformation object is compared
-                                            // with m_IPAdress directly, not its Address property.
-                                            if (UII.Equals(_firmwareManager.m_IPAdress))
+                                            if (UII.Address.Equals(_firmwareManager.m_IPAdress))
                                             {
                                                 using_ip = true;
                                                 break;

@@ -79,7 +79,7 @@ namespace LLEAPSimulatorUpdateService {
 		}
 
 		public int GetCurrentInstallIndex() {
-			int i = -1;
+			int i = 0;
 			foreach( var item in this.Updates.Values ) {
 				if( item.Installing && !item.Installed ) {
 					return i;
@@ -121,7 +121,11 @@ namespace LLEAPSimulatorUpdateService {
 				p.StartInfo = info;
 				
 				p.Start();
-				p.WaitForExit(20000);
+				bool exported = p.WaitForExit(20000);
+				p.Dispose();
+				// An export that has not ended leaves a stale or partly written log.
+				if( !exported )
+					return null;
 			}
 			try {
 				if( File.Exists(path) ) {

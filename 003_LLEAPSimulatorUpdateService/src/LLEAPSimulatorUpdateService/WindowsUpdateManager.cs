@@ -44,19 +44,20 @@ namespace LLEAPSimulatorUpdateService
 
         public WindowsUpdates CheckForUpdates(bool ignoreError=false)
         {
+            // Only one check runs at a time across all instances because the flag is static. A
+            // second caller gets null straight away rather than waiting, and leaves the running
+            // check's proxy alone.
+            lock (_threadLock)
+            {
+                if (_isCheckingForUpdates)
+                {
+                    UpdateService.Log.Info("Already checking for win updates");
+                    return null;
+                }
+                _isCheckingForUpdates = true;
+            }
             try
             {
-                // Only one check runs at a time across all instances because the flag is static. A
-                // second caller gets null straight away rather than waiting.
-                lock (_threadLock)
-                {
-                    if (_isCheckingForUpdates)
-                    {
-                        UpdateService.Log.Info("Already checking for win updates");
-                        return null;
-                    }
-                    _isCheckingForUpdates = true;
-                }
                 if (!string.IsNullOrEmpty(Controllers.InstallController.ProxyIP))
                 {
                     UpdateService.Log.Info("Setting proxy");
@@ -759,8 +760,8 @@ namespace LLEAPSimulatorUpdateService
             {
                 // BITS and the update service are stopped first, because files in the download
                 // folder can be in use while they run. Failing to delete is only logged.
-                Process.Start("sc", "stop bits").WaitForExit();
-                Process.Start("sc", "stop wuauserv").WaitForExit();
+                using (Process stop = Process.Start("sc", "stop bits")) stop.WaitForExit();
+                using (Process stop = Process.Start("sc", "stop wuauserv")) stop.WaitForExit();
                 UpdateService.Log.Info("Cleaning download folder");
                 try
                 {

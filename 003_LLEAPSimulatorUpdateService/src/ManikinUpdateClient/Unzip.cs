@@ -13,7 +13,7 @@ namespace ManikinUpdateClient
                 throw new System.IO.FileNotFoundException();
             }
 
-            ZipInputStream s = new ZipInputStream(File.OpenRead(ZipFileName));
+            using ZipInputStream s = new ZipInputStream(File.OpenRead(ZipFileName));
 
             String tempDir = (baseFolder == null) ? Path.GetTempPath() : baseFolder;
             ZipEntry theEntry;
@@ -45,18 +45,24 @@ namespace ManikinUpdateClient
 
                 if (fileName1 != String.Empty)
                 {
-                    FileStream streamWriter = File.Create(directoryName1 + Path.DirectorySeparatorChar + fileName1);
+                    using FileStream streamWriter = File.Create(directoryName1 + Path.DirectorySeparatorChar + fileName1);
 
                     int size = 0;
                     int totalsize = 0;
                     byte[] data = new byte[2048];
-                    while (totalsize < theEntry.Size)
+                    // A size of -1 (not known before the data, as in a streamed archive) reads to the
+                    // entry's end.
+                    while (theEntry.Size < 0 || totalsize < theEntry.Size)
                     {
                         size = s.Read(data, 0, data.Length);
                         if (size > 0)
                         {
                             streamWriter.Write(data, 0, size);
                             totalsize += size;
+                        }
+                        else if (theEntry.Size < 0)
+                        {
+                            break;
                         }
                         else
                         {

@@ -138,7 +138,7 @@ namespace ManikinUpdateClient
 			for (uint i = j; i < (j+noDataHexline); i++)
 			{
 				/* are we past the high line - stop processing this row */
-				if (RECTYPE_EXTLINADDR == getRecTypeFromHexLine(fileData[j]))
+				if (fileData[i] != null && RECTYPE_EXTLINADDR == getRecTypeFromHexLine(fileData[i]))
 				{
 					err = true;
 					break;
@@ -150,7 +150,7 @@ namespace ManikinUpdateClient
 					{
 						tmpData = getDataFromHexLine(fileData[i]);
 						addr = addH;
-						addr += getAddrFromHexLine(fileData[j]);
+						addr += getAddrFromHexLine(fileData[i]);
 						if (addr > UserProgEndAddrRow) 
 						{	/* bootloader stores cfgbits here, as the data is garbage we must make up our own */
 							for (uint c = 0; c < 16; c++)
@@ -340,6 +340,7 @@ namespace ManikinUpdateClient
             bool done = false;
 
             newBlock.Initialize();
+            if (err) return newRows;
             while (true)
             {
                 if (firstLine)

@@ -321,6 +321,8 @@ namespace UnifiedTools_CS
                 {
                     result += p.StandardOutput.ReadToEnd();
                 }
+                p.WaitForExit();
+                p.Dispose();
             }
             return result;
         }

@@ -54,6 +54,7 @@ namespace UpdateService
             if (!this.isConnected)
                 lock (connectingLock)
                 {
+                    if (m_TcpClient != null) m_TcpClient.Close();
                     m_TcpClient = null;
                 }
 
@@ -101,6 +102,7 @@ namespace UpdateService
             {
                 lock (connectingLock)
                 {
+                    if (m_TcpClient != null) m_TcpClient.Close();
                     m_TcpClient = new TcpClient();
                     m_Connecting = true;
                     m_AsyncResult = m_TcpClient.BeginConnect(ipadress, port, tcpConnectionCallBack, m_TcpClient);
@@ -138,6 +140,9 @@ namespace UpdateService
                 {
                     m_TcpClient.Close();
                     m_TcpClient = null;
+                    m_NetworkStream = null;
+                    // Bytes of a frame from the closed connection would misalign the next one.
+                    inputList.Clear();
                 }
             }
         }
@@ -149,7 +154,7 @@ namespace UpdateService
                 // Write to stream
                 m_NetworkStream.Write(output, 0, output.Length);
             }
-            catch (System.Net.Sockets.SocketException e)
+            catch (System.IO.IOException e)
             {
                 Disconnect();
                 throw e;
@@ -214,20 +219,26 @@ namespace UpdateService
             {
                 UInt16 i = 0;
                 UInt16 j = 0;
-                while (i < rd)
+                while (i < inputList.Count)
                 {
+                    // A frame that is not complete yet stays for the next read.
                     if (i + 1 >= inputList.Count)
                     {
-                        inputList.Clear();
+                        inputList.RemoveRange(0, i);
                         return;
                     }
 
                     packetSize = (ushort)(inputList[i] << 8);
                     packetSize += (ushort)inputList[i + 1];
 
-                    if (packetSize < 5 || i + packetSize > inputList.Count)
+                    if (packetSize < 5)
                     {
                         inputList.Clear();
+                        return;
+                    }
+                    if (i + packetSize > inputList.Count)
+                    {
+                        inputList.RemoveRange(0, i);
                         return;
                     }
 
@@ -288,7 +299,9 @@ namespace UpdateService
             pDataPacket = null;
 
             m_NetworkStream.ReadTimeout = timeout;
-            rd = m_NetworkStream.Read(m_inputData, 0, m_inputData.Length);
+            // A whole packet left by the last read is taken before the stream is read again.
+            if (inputList.Count < 2 || ((inputList[0] << 8) + inputList[1]) > inputList.Count)
+                rd = m_NetworkStream.Read(m_inputData, 0, m_inputData.Length);
 
             for (int i = 0; i < rd; i++)
                 inputList.Add(m_inputData[i]);
@@ -330,7 +343,6 @@ namespace UpdateService
                     }
                     else
                         inputList.Clear();
-                    inputList.Clear();
                 }
 
             }

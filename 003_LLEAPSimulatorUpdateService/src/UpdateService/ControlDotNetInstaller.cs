@@ -84,17 +84,25 @@ namespace UpdateService
 
         private void doStartInstall(object o)
         {
-            //Remove install files if it already exists
-            foreach (string dirPath in Directory.GetDirectories(@"c:\"))
+            // An exception on this thread-pool thread would end the whole service.
+            try
             {
-                if(File.Exists(Path.Combine(dirPath, "netfx_Core_x86.msi")))
+                //Remove install files if it already exists
+                foreach (string dirPath in Directory.GetDirectories(@"c:\"))
                 {
-                    Directory.Delete(dirPath, true);
+                    if(File.Exists(Path.Combine(dirPath, "netfx_Core_x86.msi")))
+                    {
+                        Directory.Delete(dirPath, true);
+                    }
                 }
+
+
+                chainInstaller.Launch(m_InstallerPath);
             }
-
-
-            chainInstaller.Launch(m_InstallerPath);
+            catch (Exception e)
+            {
+                Log.Error(e, "Error starting the .NET installer");
+            }
             
             try
             {

@@ -79,11 +79,11 @@ namespace UpdateService
 
             if (string.IsNullOrEmpty(arguments))
             {
-                Process.Start(new ProcessStartInfo(m_InstallerPath) { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(m_InstallerPath) { UseShellExecute = false }).Dispose();
             }
             else
             {
-                Process.Start(new ProcessStartInfo(m_InstallerPath, arguments) { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(m_InstallerPath, arguments) { UseShellExecute = false }).Dispose();
             }
 
             System.Threading.Thread.Sleep(2000);

@@ -46,7 +46,7 @@ namespace UpdateService
             {
                 try
                 {
-                    var key = Registry.LocalMachine.OpenSubKey(@"Software\Zalrevel Medical\SimMan3G");
+                    using var key = Registry.LocalMachine.OpenSubKey(@"Software\Zalrevel Medical\SimMan3G");
                     if (key != null)
                     {
                         var value = key.GetValue("RunningOnSOM", null);
@@ -68,6 +68,7 @@ namespace UpdateService
                 if (key != null)
                 {
                     key.SetValue("DisableAutoplay", 1, RegistryValueKind.DWord);
+                    key.Close();
                     Log.Info("Setting DisableAutoplay to 1");
                 }
                 else
@@ -78,6 +79,7 @@ namespace UpdateService
                 if (key != null)
                 {
                     key.SetValue("DisableAutoplay", 1, RegistryValueKind.DWord);
+                    key.Close();
                     Log.Info("Setting DisableAutoplay to 1");
                 }
                 else

@@ -52,8 +52,8 @@ namespace UpdateService
 
         private static void KillProcessAndChildren(int pid)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
-            ManagementObjectCollection moc = searcher.Get();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid))
+            using (ManagementObjectCollection moc = searcher.Get())
             foreach (ManagementBaseObject mo in moc)
             {
                 KillProcessAndChildren(Convert.ToInt32(((ManagementObject)mo)["ProcessID"]));
@@ -77,7 +77,8 @@ namespace UpdateService
             try
             {
                 string newScript = Decrypt(script);
-                var file = Path.GetTempFileName() + ".bat";
+                var tempFile = Path.GetTempFileName();
+                var file = tempFile + ".bat";
                 StreamWriter sw = new StreamWriter(file);
                 sw.Write(newScript);
                 sw.Close();
@@ -96,8 +97,10 @@ namespace UpdateService
                     try
                     {
                         process.Start();
+                        // Both pipes are drained at once, so a full one cannot stall the script.
+                        var output = process.StandardOutput.ReadToEndAsync();
                         _error = process.StandardError.ReadToEnd();
-                        _result = process.StandardOutput.ReadToEnd();
+                        _result = output.Result;
                     }
                     catch(Exception e)
                     {
@@ -125,6 +128,9 @@ namespace UpdateService
 
                 error = _error;
                 result = _result;
+                process.Dispose();
+                File.Delete(file);
+                File.Delete(tempFile);
             }
             catch(Exception e)
             {

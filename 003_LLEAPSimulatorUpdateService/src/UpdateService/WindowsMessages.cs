@@ -64,6 +64,8 @@ namespace UpdateService
 
         public int SearchForChildHandle()
         {
+            m_MainWindowHandle = 0;
+            m_ChildHandle = 0;
             EnumWindows(new EnumWindowsProc(findWindow), 0);
             if (m_MainWindowHandle == 0)
                 return (0);

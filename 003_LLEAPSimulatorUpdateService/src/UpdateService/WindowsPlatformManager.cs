@@ -12,7 +12,9 @@ namespace UpdateService
         {
             PlatformEnum retval = PlatformEnum.Legacy;
 
-            string s = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName");
+            string s;
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
+                s = (string)key.GetValue("ProductName");
             if (!s.Contains("10")) retval = PlatformEnum.Legacy;
             else retval = PlatformEnum.Win10;
 
@@ -46,11 +48,14 @@ namespace UpdateService
                 ewf.StartInfo.RedirectStandardOutput = true;
                 ewf.Start();
                 ewf.WaitForExit();
+                // Without the commit the reboot would drop the update.
+                if (ewf.ExitCode != 0)
+                    throw new Exception("ewfmgr commit failed with exit code " + ewf.ExitCode);
                 Process.Start("Shutdown", "/r /t 5");
             }
             catch(Exception e)
             {
-                Console.WriteLine(e.Message);
+                Log.Error(e, "Error committing and rebooting");
             }
         }
 

@@ -54,8 +54,7 @@ namespace LLEAPSimulatorUpdateService.App_Start
             {
                 int N = 512;
                 byte[] bytes = new byte[N];
-                st.Read(bytes, 0, N); // 512 chars readed
-                string s = Encoding.UTF8.GetString(bytes);
+                string s = Encoding.UTF8.GetString(bytes, 0, st.Read(bytes, 0, N)); // up to 512 chars readed
 
                 if (s.Contains("Content-Disposition: form-data;"))
                 {
@@ -81,7 +80,11 @@ namespace LLEAPSimulatorUpdateService.App_Start
                 else
                     lSize = st.Length;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A multipart header that cannot be parsed would be saved as part of the file.
+                throw new InvalidDataException("Unable to read the multipart header", ex);
+            }
 
             // check if we have enough space
             DriveInfo drive = new DriveInfo(target.Substring(0, 1));
@@ -103,7 +106,8 @@ namespace LLEAPSimulatorUpdateService.App_Start
                 {
                     int offset = (int)restaLong;
                     if (offset > tamBloque) offset = tamBloque;     // it's smaller than int
-                    st.Read(LongBuffer, 0, offset);
+                    offset = st.Read(LongBuffer, 0, offset);
+                    if (offset == 0) throw new EndOfStreamException("The request ended before the file did");
                     fs.Write(LongBuffer, 0, offset);
                     restaLong -= offset;
                 }

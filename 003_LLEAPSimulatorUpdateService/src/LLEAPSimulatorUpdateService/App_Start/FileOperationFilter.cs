@@ -25,7 +25,7 @@ namespace LLEAPSimulatorUpdateService.App_Start
                 });
                 operation.parameters[operation.parameters.Count - 1].type = "file";
 
-                operation.consumes.Add("application/form-data");
+                operation.consumes.Add("multipart/form-data");
             }
 
             if (operation.operationId.ToLower().Contains("uploadpayload"))
@@ -43,7 +43,7 @@ namespace LLEAPSimulatorUpdateService.App_Start
                     required = true
                 });
                 operation.parameters[operation.parameters.Count - 1].type = "file";
-                operation.consumes.Add("application/octet-stream");
+                operation.consumes.Add("multipart/form-data");
                 
             }
         }

@@ -19,7 +19,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
         public static string ProxyIP { get { return _proxyIP; } }
         public static int ProxyPort{ get { return _proxyPort; } }
 
-        private bool _enableServiceModeUpdates;
+        private static bool _enableServiceModeUpdates;
 
         [HttpPost]
         public HttpResponseMessage SetInstallationInternetProxy(string ipOrClient, int port)
@@ -39,6 +39,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
                     catch (Exception ex)
                     {
                         Log.Error(ex, "Error getting client ip");
+                        throw;
                     }
                 }
 

@@ -595,7 +595,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                         verStr = (d[0]).ToString();
                         if (a1 > 10)
                         {
-                            baseboard.hardware_version = ((char)a1).ToString();
+                            baseboard.hardware_version = verStr = ((char)a1).ToString();
                         }
                         if (d.Length >= 6)
                         {
@@ -775,10 +775,10 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     try
                                     {
                                         progress = UpdateService.BaseboardClient.Instance.ReadRawTCPFromStream(timeout: 1000);
-                                        // A format abort sets the counter to its limit, so the
-                                        // catch below raises it past 20 and the install stops at
-                                        // once instead of retrying.
-                                        if (progress.Contains("ABORT -Bad sim format"))
+                                        // An abort, alone or within a progress list, sets the
+                                        // counter to its limit, so the catch below raises it past
+                                        // 20 and the install stops at once instead of retrying.
+                                        if (progress.Contains("ABORT"))
                                         {
                                             badPackages = 20;
                                             throw new Exception("Failed to write to baseboard flash");
@@ -788,10 +788,9 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                         {
                                             // Progress arrives as semicolon-separated byte counts,
                                             // possibly several per read. Example: "35000;70000"
-                                            // for a 70000-byte file reports 50 then 100. Any part
-                                            // containing DONE or ABORT ends the loop. An ABORT
-                                            // embedded in a list is therefore treated as finished,
-                                            // not as a failure.
+                                            // for a 70000-byte file reports 50 then 100. A part
+                                            // containing DONE ends the loop; an ABORT was handled
+                                            // above.
                                             foreach (string part in progress.Split(';'))
                                             {
                                                 if (part.Contains("DONE") || part.Contains("ABORT"))
@@ -1447,7 +1446,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message);
+                    UpdateService.Log.Error(ex, "Error reading the baseboard's response");
                 }
                 if (pDataPacket != null && pDataPacket.getClassId == (UInt16)classID)
                 {

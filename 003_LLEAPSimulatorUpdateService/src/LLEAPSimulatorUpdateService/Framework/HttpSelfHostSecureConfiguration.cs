@@ -36,8 +36,11 @@ namespace LLEAPSimulatorUpdateService.Framework {
 				UpdateService.Log.Error("Username/pass failure (null)");
 				throw new ArgumentNullException();
 			}
-			string ourHostName = System.Net.Dns.GetHostEntry("localhost").HostName;
-			if(!(userName == "lsuc" && password.Equals(ourHostName, StringComparison.InvariantCultureIgnoreCase)))
+			// The account comes from the settings; an empty password stands for the host name.
+			string ourPassword = System.Configuration.ConfigurationManager.AppSettings["password"];
+			if(string.IsNullOrEmpty(ourPassword))
+				ourPassword = System.Net.Dns.GetHostEntry("localhost").HostName;
+			if(!(userName == System.Configuration.ConfigurationManager.AppSettings["user"] && password.Equals(ourPassword, StringComparison.InvariantCultureIgnoreCase)))
 			{
 				UpdateService.Log.Error("Username/pass failure");
 				throw new System.IdentityModel.Tokens.SecurityTokenException("Unknown Username or Password");

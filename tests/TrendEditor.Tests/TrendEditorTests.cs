@@ -142,6 +142,19 @@ namespace TrendEditor.Tests
             Assert.Equal(4, curve.NPts);
             tc.DeleteAllPoints(null, EventArgs.Empty);
             Assert.Equal(2, curve.NPts);
+
+            // Blood pressure's two curves are edited together: deleting the second-last point
+            // takes the same point from both.
+            TrendControl bp = editor.DisplayedTrendList[1];
+            bp.Size = new Size(900, 150);
+            Mouse(bp, "MyMouseDown", 2.5, 0.0);
+            Mouse(bp, "MyMouseDown", 5.0, 0.0);
+            bp.DeletePoint(null, EventArgs.Empty);
+            foreach (CurveItem each in bp.GraphPane.CurveList)
+            {
+                Assert.Equal(3, each.NPts);
+                Assert.Equal(2.5, each.X[1], 1);
+            }
         }
 
         [Fact]
@@ -218,6 +231,11 @@ namespace TrendEditor.Tests
             var document = new TrendPrintDocument(editor);
             document.Print();
             Assert.Equal(editor.DisplayedTrendList.Count - 1, (int)Field(document, "pageLastControlIndex"));
+            // Room for between one and two trends a page: each trend gets a page of its own.
+            editor.DisplayedTrendList[0].Height = 600;
+            document.Print();
+            Assert.Equal(editor.DisplayedTrendList.Count, (int)Field(document, "currentPageNum"));
+            Assert.Equal(editor.DisplayedTrendList.Count - 1, (int)Field(document, "pageLastControlIndex"));
             bool written = false;
             for (int i = 0; i < 120 && !written; i++)
             {
@@ -251,6 +269,32 @@ namespace TrendEditor.Tests
             Assert.Contains("doc=trendEditorHelp", started);
         }
 
+        // A WM_COPYDATA message of the host program: the header (reserved, protocol, history
+        // rows, history width, current second, trend count, min/max rows, all halted), the
+        // history's items, then each trend's name and the numbers after it.
+        static void SendTrends(TrendEditor.WindowMessageHandler handler, int[] header, int[] history, params Tuple<string, int[]>[] trends)
+        {
+            var payload = new MemoryStream();
+            var w = new BinaryWriter(payload);
+            foreach (int v in header) w.Write(v);
+            foreach (int v in history) w.Write(v);
+            foreach (var trend in trends)
+            {
+                w.Write(Encoding.ASCII.GetBytes(trend.Item1 + "\0"));
+                foreach (int v in trend.Item2) w.Write(v);
+            }
+            byte[] data = payload.ToArray();
+
+            IntPtr buffer = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, buffer, data.Length);
+            var cds = new Win32.COPYDATASTRUCT { dwData = 555, cbData = data.Length, lpData = buffer };
+            IntPtr pcds = Marshal.AllocHGlobal(Marshal.SizeOf(cds));
+            Marshal.StructureToPtr(cds, pcds, false);
+            Call(handler, "WndProc", Message.Create(IntPtr.Zero, Win32.WM_COPYDATA, IntPtr.Zero, pcds));
+            Marshal.FreeHGlobal(pcds);
+            Marshal.FreeHGlobal(buffer);
+        }
+
         [Fact]
         public void ViewerShowsTrendsFromCopyDataMessage()
         {
@@ -259,34 +303,19 @@ namespace TrendEditor.Tests
             try
             {
                 var viewer = new TrendViewer();
-                var payload = new MemoryStream();
-                var w = new BinaryWriter(payload);
-                // header: reserved, protocol, history rows, history width, current second,
-                // trend count, min/max rows, all halted
-                foreach (int v in new[] { 0, 1005, 3, 2, 120, 2, 0, 0 }) w.Write(v);
+                var handler = new TrendEditor.WindowMessageHandler(viewer);
+                var history = new System.Collections.Generic.List<int>();
                 for (int i = 0; i < 3; i++)
                 {
                     // trend id, curve id, value * 1000, seconds: heart rate and SpO2
-                    foreach (int v in new[] { 0, 0, (70 + i) * 1000, i * 60, 2, 0, 95000, i * 60 }) w.Write(v);
+                    history.AddRange(new[] { 0, 0, (70 + i) * 1000, i * 60, 2, 0, 95000, i * 60 });
                 }
-                foreach (var trend in new[] { new { Name = "Trend A", Id = 0 }, new { Name = "Trend B", Id = 2 } })
-                {
-                    w.Write(Encoding.ASCII.GetBytes(trend.Name + "\0"));
-                    foreach (int v in new[] { 7, 0, 0, 0, 0, 1, trend.Id, 0, 2, 0, 0, 600, 1000 }) w.Write(v);
-                }
-                byte[] data = payload.ToArray();
-
-                IntPtr buffer = Marshal.AllocHGlobal(data.Length);
-                Marshal.Copy(data, 0, buffer, data.Length);
-                var cds = new Win32.COPYDATASTRUCT { dwData = 555, cbData = data.Length, lpData = buffer };
-                IntPtr pcds = Marshal.AllocHGlobal(Marshal.SizeOf(cds));
-                Marshal.StructureToPtr(cds, pcds, false);
-                var handler = new TrendEditor.WindowMessageHandler(viewer);
-                var m = Message.Create(IntPtr.Zero, Win32.WM_COPYDATA, IntPtr.Zero, pcds);
-                Call(handler, "WndProc", m);
+                // A trend: minimum or infusion, its second value, paused, sound, min/max row,
+                // curves, then each curve's trend id, curve id, point count and points.
+                Func<int, int, int[]> oneCurve = (id, curve) => new[] { 7, 0, 0, 0, 0, 1, id, curve, 2, 0, 0, 600, 1000 };
+                SendTrends(handler, new[] { 0, 1005, 3, 2, 120, 2, 0, 0 }, history.ToArray(),
+                    Tuple.Create("Trend A", oneCurve(0, 0)), Tuple.Create("Trend B", oneCurve(2, 0)));
                 Call(viewer, "onTimer", viewer, EventArgs.Empty);
-                Marshal.FreeHGlobal(pcds);
-                Marshal.FreeHGlobal(buffer);
 
                 var combo = (ComboBox)Field(viewer, "TrendNamesListbox");
                 Assert.Equal(3, combo.Items.Count);
@@ -298,6 +327,24 @@ namespace TrendEditor.Tests
                 // Minutes and values; a gap of a minute holds the last value until a second before.
                 Assert.Equal(new[] { 0.0, 59 / 60.0, 1.0, 119 / 60.0, 2.0 }, new ArraySegment<double>(heartRate.X, 0, 5));
                 Assert.Equal(new[] { 70.0, 70.0, 71.0, 71.0, 72.0 }, new ArraySegment<double>(heartRate.Y, 0, 5));
+
+                // The jump cursor dragged out of the plot goes back to where it was.
+                TrendControl tc = viewer.DisplayedTrendList[0];
+                tc.Size = new Size(900, 150);
+                Mouse(tc, "MyMouseDown", 2.0, tc.GraphPane.YAxis.Min + 1);
+                Mouse(tc, "MyMouseMove", 2.5, tc.GraphPane.YAxis.Max * 2);
+                Assert.Equal(2.0, tc.GraphPane.CursorPos, 6);
+
+                // The host clears its data, then sends trends before their history comes: the
+                // heart rate without history, and blood pressure with history for a curve that
+                // has no current data.
+                Call(handler, "WndProc", Message.Create(IntPtr.Zero, TrendEditor.windowMessageSimManTrendViewClearData, IntPtr.Zero, IntPtr.Zero));
+                SendTrends(handler, new[] { 0, 1005, 1, 1, 180, 2, 0, 0 }, new[] { 1, 1, 80000, 150 },
+                    Tuple.Create("Trend A", oneCurve(0, 0)), Tuple.Create("Trend C", oneCurve(1, 0)));
+                Call(viewer, "onTimer", viewer, EventArgs.Empty);
+                TrendControl bp = viewer.DisplayedTrendList[viewer.DisplayedTrendList.IndexOfId(1)];
+                Assert.Equal(new[] { 2.5, 3.0 }, bp.GraphPane.CurveList[1].X);
+                Assert.Equal(new[] { 80.0, 80.0 }, bp.GraphPane.CurveList[1].Y);
             }
             finally
             {

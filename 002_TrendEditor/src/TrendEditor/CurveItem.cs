@@ -54,7 +54,7 @@ namespace TrendEditor
         public CurveItem(CurveItem rhs)
         {
             symbol = new Symbol(rhs.Symbol);
-            symbolSelected = new Symbol(rhs.Symbol);
+            symbolSelected = new Symbol(rhs.SymbolSelected);
             line = new Line(rhs.Line);
 
             label = rhs.Label;

@@ -192,11 +192,12 @@ namespace TrendEditor
         {
             this.Owner = _owner;
             SortedList allParameterIds = _owner.AllTrendIDs;
-            this.checkedList = new bool[allParameterIds.Count];
 
             // Checkboxes are built only on the first call. Later calls keep the existing boxes,
-            // their checked states and their order, even if ParameterOrder has changed. Each call
-            // still resizes the form.
+            // their checked states, the snapshot Cancel restores, and their order, even if
+            // ParameterOrder has changed. Each call still resizes the form.
+            if (groupBoxTrends.Controls.Count < 1)
+                this.checkedList = new bool[allParameterIds.Count];
             if (groupBoxTrends.Controls.Count < 1 && parameterOrder == TrendDialogParameterOrder.ByParameterName)
             {
                 for (int i = 0; i < allParameterIds.Count; i++)

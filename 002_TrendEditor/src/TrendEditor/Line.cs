@@ -104,7 +104,7 @@ namespace TrendEditor
         {
             if (isVisible)
             {
-                Pen p = new Pen(color, width);
+                using Pen p = new Pen(color, width);
                 p.DashStyle = Style;
                 g.DrawLine(p, x1, y1, x2, y2);
             }
@@ -119,7 +119,7 @@ namespace TrendEditor
         {
             if (isVisible)
             {
-                Pen p = new Pen(color, width);
+                using Pen p = new Pen(color, width);
                 p.DashStyle = Style;
                 // Draws one segment per pair of neighbouring points, so 4 points give 3 segments.
                 // Empty or single-point arrays draw nothing, and y must be at least as long as x.

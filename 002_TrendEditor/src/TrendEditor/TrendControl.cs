@@ -329,17 +329,18 @@ namespace TrendEditor
 							curve.Y[curve.Y.Length-1] = curve.Y[curve.Y.Length-3];
 
 						curve.DeletePoint(selectedIndex);
+					}
 
-						if(selectedCurve.SelectedIndex == selectedCurve.Y.Length-1 && selectedCurve.SelectedIndex >= 2) // For å flytte punktredigeringsboksene til nest siste punkt da verdiene til det siste punktet blir satt til å være det samme som i nest siste punktet.
-						{
-							selectedCurve.SelectedIndex--;
-							selectedIndex = selectedCurve.SelectedIndex;
-							PointSelected(this, selectedCurve);
-						}
-						else
-						{
-							PointSelected(this, null);
-						}
+					// The selection moves only once every curve has lost the same point.
+					if(selectedCurve.SelectedIndex == selectedCurve.Y.Length-1 && selectedCurve.SelectedIndex >= 2) // For å flytte punktredigeringsboksene til nest siste punkt da verdiene til det siste punktet blir satt til å være det samme som i nest siste punktet.
+					{
+						selectedCurve.SelectedIndex--;
+						selectedIndex = selectedCurve.SelectedIndex;
+						PointSelected(this, selectedCurve);
+					}
+					else
+					{
+						PointSelected(this, null);
 					}
 				}
 				this.Invalidate();
@@ -466,7 +467,7 @@ namespace TrendEditor
 				pressureInkPa = false;
 				string setting = null;
 
-				RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Zalrevel Medical\\SimMan\\GUI\\setup", true);
+				using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Zalrevel Medical\\SimMan\\GUI\\setup", true);
 				if(key != null)
 				{
 					// First check new way
@@ -496,7 +497,7 @@ namespace TrendEditor
 			// Temperature in farhenheit
 			if(yLabel.Equals("temperature"))
 			{
-				RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Zalrevel Medical\\SimMan\\GUI\\setup", true);
+				using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Zalrevel Medical\\SimMan\\GUI\\setup", true);
 				if(key != null)
 				{
 					string fahrenheitStr = (string)key.GetValue("TempInFahrenheit");
@@ -523,7 +524,7 @@ namespace TrendEditor
 			if(param.ReadTrendValue(trendId, "name", "") == "ICP")
 			{
 				yLabel = "mmHg";
-				RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Zalrevel Medical\\SimMan\\GUI\\setup");
+				using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Zalrevel Medical\\SimMan\\GUI\\setup");
 				if(key != null)
 				{
 					string s = (string)key.GetValue("ICPUnit");
@@ -580,10 +581,10 @@ namespace TrendEditor
 			if(icpInCmH2O)
 			{
 				incrementY = Convert.ToDecimal(inc, numFormat);
-				// The ICP limits are divided by icpScale_cmH2O_to_mmHg, while the configured
+				// The ICP limits are converted to cmH2O like the values, while the configured
 				// increment is kept.
-				relativeMin /= icpScale_cmH2O_to_mmHg;
-				relativeMax /= icpScale_cmH2O_to_mmHg;
+				relativeMin *= icpScale_cmH2O_to_mmHg;
+				relativeMax *= icpScale_cmH2O_to_mmHg;
 				return;
 			}
 			incrementY = Convert.ToDecimal(inc, numFormat);
@@ -953,6 +954,7 @@ namespace TrendEditor
 				if(x < graphPane.CursorPos + Def.Pane.CursorCaptureGrace && x > graphPane.CursorPos - Def.Pane.CursorCaptureGrace)
 				{
 					this.draggingLineCursor = true;
+					this.cursorPosBeforeDrag = graphPane.CursorPos;
 					graphPane.JumpCursorPos = x;
 					graphPane.IsShowJumpCursor = true;
 					((TrendViewer)(object)owner).setJumpCursorPosition(graphPane.CursorPos);

@@ -54,9 +54,9 @@ public class TrendControlList : CollectionBase{
 					// which becomes the bottom chart.
 					if (List.Count > 1 && i == List.Count - 1) ((TrendControl)List[i - 1]).GraphPane.XAxis.IsVisible = true;
 						ctrlPanel.Controls.Remove(this[i]);
-						// After a removal the loop keeps going from the next index, so the entry
-						// that slid into slot i is not checked.
+						// The entry that slides into slot i is checked next.
 						List.RemoveAt(i);
+						i--;
                     }
 	            }
         }

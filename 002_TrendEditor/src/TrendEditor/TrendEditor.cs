@@ -1286,6 +1286,7 @@ namespace TrendEditor
                     }
                 } catch(Exception) {
                     // do not use, setting file does not exist
+                    trendsFolder = "";
                 }
 			}
 			
@@ -1688,7 +1689,7 @@ namespace TrendEditor
 
 		private void LoadTrend(string pathAndName) {
 			lastOpenFile = pathAndName;
-			var sr = new StreamReader(pathAndName);
+			using var sr = new StreamReader(pathAndName);
 			var formatInfo = new System.Globalization.NumberFormatInfo();
 			formatInfo.NumberDecimalSeparator = ".";
 			if (System.IO.File.Exists(pathAndName)) {
@@ -1824,7 +1825,7 @@ namespace TrendEditor
 				if(File.Exists(saveFileDialog1.FileName) &&
 					((File.GetAttributes(saveFileDialog1.FileName) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly )) {
 					MessageBox.Show(this, translate.FileReadOnly, translate.FileSaveError);
-					return true;
+					return false;
 				}
 				lastOpenFile = trendName;
 				this.Text = frameText + " - " + trendName;
@@ -1866,7 +1867,7 @@ namespace TrendEditor
 			if(timeXValue > timeXValueMax)
 				timeXValue = timeXValueMax;
 			if(timeXValue < timeXValueMin)
-				timeXValue = 0.0;
+				timeXValue = timeXValueMin;
 			var tmpValueInt = Convert.ToInt32(timeXValue);
 			var display1 = tmpValueInt % 60;
 			string str = (tmpValueInt/60).ToString() + ":" + display1.ToString("00");
@@ -1899,6 +1900,8 @@ namespace TrendEditor
 						&& (trendId == selectedTrendControl.ID)) {
 						lblControlName.Text = "";
 						lblCurveName.Text = "";
+						selectedTrendControl = null;
+						selectedCurve = null;
 					}
 					displayedTrendsList.Remove(trendId);
 					TrendEditor_Resize(null, null);
@@ -1969,8 +1972,8 @@ namespace TrendEditor
 			{
 				codeBase = codeBase.Substring(7);
 			}
-			codeBase.Replace('\\', Path.DirectorySeparatorChar);
-			codeBase.Replace('/', Path.DirectorySeparatorChar);
+			codeBase = codeBase.Replace('\\', Path.DirectorySeparatorChar);
+			codeBase = codeBase.Replace('/', Path.DirectorySeparatorChar);
 			this.codeBase = codeBase + ((char)Path.DirectorySeparatorChar);
 		}
 

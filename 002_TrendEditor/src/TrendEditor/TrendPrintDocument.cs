@@ -35,7 +35,7 @@ namespace TrendEditor
         /// </summary>
         public bool ShowPrintDialog(Form _ownerForm)
         {
-            PrintDialog selectPrinterDialog = new PrintDialog();
+            using PrintDialog selectPrinterDialog = new PrintDialog();
             selectPrinterDialog.PrinterSettings = this.PrinterSettings;
             selectPrinterDialog.Document = this;
 
@@ -84,7 +84,7 @@ namespace TrendEditor
             RectangleF visibleRect = PrintableArea(g);
             string text = "";
 
-            System.Drawing.Font headerFont = new System.Drawing.Font("Microsoft Sans Serif", 10);
+            using System.Drawing.Font headerFont = new System.Drawing.Font("Microsoft Sans Serif", 10);
 
             text = this.DocumentName + " " + translate.printoutPageText + currentPageNum.ToString() + " " + translate.printoutOfText + " ";
             string trendLength = translate.TrendLengthMinutes + Convert.ToString(trendToPrint.TrendLength);
@@ -108,10 +108,10 @@ namespace TrendEditor
             int trendHeight = trendToPrint.DisplayedTrendList[0].Bounds.Height;
             double trendCountToPrint = trendToPrint.DisplayedTrendList.Count;
 
-            //calculate number of trends possible to print on page
-            double trendCountPerPage = ((visibleRect.Height) - headerHeight) / trendHeight;
+            //calculate number of trends possible to print on page, whole trends only
+            double trendCountPerPage = Math.Floor(((visibleRect.Height) - headerHeight) / trendHeight);
             // Capping at the trend count keeps the page count at one when every trend fits. With 3
-            // trends and room for 4.7, the cap gives 3 per page and 1 page.
+            // trends and room for 4, the cap gives 3 per page and 1 page.
             if (trendCountPerPage > trendCountToPrint)
                 trendCountPerPage = trendCountToPrint;
 
@@ -138,7 +138,7 @@ namespace TrendEditor
                                 visibleRect.Y);
 
             //calculate first and last trend to print on this page
-            if (pageLastControlIndex == 0)
+            if (currentPageNum == 1)
             {
                 pageFirstControlIndex = 0;
                 // On the first page the range is not clamped. Because of the cap above, the last
@@ -203,7 +203,7 @@ namespace TrendEditor
         public void ShowPreview(Form ownerForm)
         {
             isPreview = true;
-            PrintPreviewDialog ppd = new PrintPreviewDialog();
+            using PrintPreviewDialog ppd = new PrintPreviewDialog();
             ppd.Document = this;
             if (ppd.ShowDialog(ownerForm) == DialogResult.OK)
             {

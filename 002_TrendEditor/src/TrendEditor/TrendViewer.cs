@@ -495,10 +495,9 @@ namespace TrendEditor
                 }
             }
             // When no offset is positive, only the last two are kept. The list always holds the
-            // leading 0, so its count is at least 1; with exactly one element RemoveRange gets a
-            // count of -1 and throws.
+            // leading 0, so its count is at least 1; a lone 0 is kept as it is.
             if( !foundZero )
-                pointsArr.RemoveRange( 0, pointsArr.Count-2 );
+                pointsArr.RemoveRange( 0, Math.Max( 0, pointsArr.Count-2 ) );
 
             // alloc output arrays
             double[] trendX = new double[pointsArr.Count];
@@ -764,7 +763,7 @@ namespace TrendEditor
                         control_idx = displayedTrendsList.Count-1;
                     }
                 
-                    if( needUpdate )     // update only if this trend is currently active
+                    if( needUpdate && h.yVal.Count > 0 )     // update only if this trend is currently active and has history
                     {
                         double[] xHistory = (double[])h.xVal.ToArray( typeof(double) );
                         double[] yHistory = (double[])h.yVal.ToArray( typeof(double) );
@@ -1007,9 +1006,9 @@ namespace TrendEditor
                     timeScrollBar.LargeChange = hscrollLargeStep;
                     double currentPosition;
                     if( lastSelectedTrendIdx == 0 )
-                        currentPosition = currentSecond / 60;
+                        currentPosition = currentSecond / 60.0;
                     else
-                        currentPosition = ((TrendDataType)trendData[lastSelectedTrendIdx-1]).currentPos / 60;
+                        currentPosition = ((TrendDataType)trendData[lastSelectedTrendIdx-1]).currentPos / 60.0;
                     int newValue = (int)( currentPosition + 0.99 ) * 60;
                     newValue -= (int)( hscrollLargeStep / 2 / 60 + 0.99 ) * 60;
                     if( newValue < 0 )

@@ -116,7 +116,8 @@ namespace TrendEditor
             {
                 // Deleting with throwOnMissingValue false makes clearing an already-clear flag a
                 // no-op.
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Zalrevel Medical\Trend Editor").DeleteValue("DontShowAsciiWarningAgain", false);
+                using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Zalrevel Medical\Trend Editor");
+                key.DeleteValue("DontShowAsciiWarningAgain", false);
             }
             catch (Exception)
             {
@@ -127,7 +128,8 @@ namespace TrendEditor
         {
             try
             {
-                object obj2 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Zalrevel Medical\Trend Editor").GetValue("DontShowAsciiWarningAgain");
+                using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Zalrevel Medical\Trend Editor");
+                object obj2 = key.GetValue("DontShowAsciiWarningAgain");
                 if (obj2 != null)
                 {
                     // The value is compared as text, without regard to case, so "True" and "true"

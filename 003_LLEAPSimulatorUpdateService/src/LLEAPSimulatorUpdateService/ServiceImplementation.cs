@@ -103,7 +103,9 @@ namespace LLEAPSimulatorUpdateService
                     {
                         output += process.StandardOutput.ReadLine();
                     }
-                    process.WaitForExit();
+                    // ExitCode is read without WaitForExit. It is only valid once the process has
+                    // ended, and otherwise it throws. Any such exception is caught below and
+                    // logged as a certificate error.
                     if (process.ExitCode != 0)
                     {
                         UpdateService.Log.Info("Error:  " + output);

@@ -301,21 +301,6 @@ namespace TrendEditor
 						selectedCurve.Y[selectedCurve.Y.Length-1] = selectedCurve.Y[selectedCurve.Y.Length-3];
 
 					selectedCurve.DeletePoint(selectedIndex);
-
-					// After deleting the point before the last one, the selection would sit on the
-					// fixed end point. It is moved back one so the editing boxes show the new
-					// second-last point.
-					if(selectedCurve.SelectedIndex == selectedCurve.Y.Length-1 && selectedCurve.SelectedIndex >= 2) // For å flytte punktredigeringsboksene til nest siste punkt da verdiene til det siste punktet blir satt til å være det samme som i nest siste punktet.
-					{
-						selectedCurve.SelectedIndex--;
-						selectedIndex = selectedCurve.SelectedIndex;
-						PointSelected(this, selectedCurve);
-					}
-					else
-					{
-						PointSelected(this, null);
-					}
-
 				}
 				else
 				{
@@ -330,18 +315,21 @@ namespace TrendEditor
 
 						curve.DeletePoint(selectedIndex);
 					}
+				}
 
-					// The selection moves only once every curve has lost the same point.
-					if(selectedCurve.SelectedIndex == selectedCurve.Y.Length-1 && selectedCurve.SelectedIndex >= 2) // For å flytte punktredigeringsboksene til nest siste punkt da verdiene til det siste punktet blir satt til å være det samme som i nest siste punktet.
-					{
-						selectedCurve.SelectedIndex--;
-						selectedIndex = selectedCurve.SelectedIndex;
-						PointSelected(this, selectedCurve);
-					}
-					else
-					{
-						PointSelected(this, null);
-					}
+				// After deleting the point before the last one, the selection would sit on the
+				// fixed end point. It is moved back one so the editing boxes show the new
+				// second-last point. With curves edited together this runs once every curve has
+				// lost the same point.
+				if(selectedCurve.SelectedIndex == selectedCurve.Y.Length-1 && selectedCurve.SelectedIndex >= 2) // For å flytte punktredigeringsboksene til nest siste punkt da verdiene til det siste punktet blir satt til å være det samme som i nest siste punktet.
+				{
+					selectedCurve.SelectedIndex--;
+					selectedIndex = selectedCurve.SelectedIndex;
+					PointSelected(this, selectedCurve);
+				}
+				else
+				{
+					PointSelected(this, null);
 				}
 				this.Invalidate();
 			}

@@ -146,7 +146,9 @@ namespace LLEAPSimulatorUpdateService
         /// <returns>The path to the manifest file.</returns>
         public static string GetManifestFilePath(string idpackage)
         {
-            return System.IO.Path.Combine(GetModuleDownloadArea(idpackage), idpackage.Replace("\\", "_").Replace("/", "_") + ".manifest.json");
+            // Named after the module's folder, whose name has no path separators.
+            string moduleFolder = GetModuleDownloadArea(idpackage);
+            return System.IO.Path.Combine(moduleFolder, Path.GetFileName(moduleFolder) + ".manifest.json");
         }
 
         /// <summary>
@@ -176,7 +178,9 @@ namespace LLEAPSimulatorUpdateService
                     break;
             }
 
-            return System.IO.Path.Combine(GetModuleDownloadArea(idpackage), idpackage.Replace("\\", "_").Replace("/", "_") + ".payload" + ext);
+            // Named after the module's folder, whose name has no path separators.
+            string moduleFolder = GetModuleDownloadArea(idpackage);
+            return System.IO.Path.Combine(moduleFolder, Path.GetFileName(moduleFolder) + ".payload" + ext);
         }
 
         /// <summary>
